@@ -35,10 +35,10 @@ internal unsafe partial class Module1
 	internal static uint __exit_list_size_app_domain;
 
 	[FixedAddressValueType]
-	internal unsafe static delegate*<void> * __onexitbegin_app_domain;
+	internal unsafe static void** __onexitbegin_app_domain;
 
 	[FixedAddressValueType]
-	internal unsafe static delegate*<void> * __onexitend_app_domain;
+	internal unsafe static void** __onexitend_app_domain;
 
 	[FixedAddressValueType]
 	internal unsafe static void * GlobalLockHandle;
@@ -64,772 +64,772 @@ internal unsafe partial class Module1
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	public static extern unsafe void* EncodePointer(void* Ptr);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int StringFind(ATL.aa* p0, ushort* p1, int p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ADVAPI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int RegConnectRegistryW(ushort* p0, HKEY__* p1, HKEY__** p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ADVAPI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int RegCloseKey(HKEY__* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.aa* StringAssign(ATL.aa* p0, ushort* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* LocalFree(void* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ADVAPI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int RegQueryValueExW(HKEY__* p0, ushort* p1, uint* p2, uint* p3, byte* p4, uint* p5);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ADVAPI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int RegOpenKeyW(HKEY__* p0, ushort* p1, HKEY__** p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int InterlockedIncrement(int* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* LocalAlloc(uint p0, uint p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ushort* StringGetData(ATL.an* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("RPCRT4.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int RpcBindingFree(void** p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void StringDestroy(ATL.aa* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int InterlockedDecrement(int* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.aa* StringConstruct(ATL.aa* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void __CxxUnregisterExceptionObject(void* p0, int p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern int __CxxQueryExceptionSize();
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int __CxxDetectRethrow(void* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int __CxxRegisterExceptionObject(void* p0, void* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("RPCRT4.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int RpcStringFreeW(ushort** p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("RPCRT4.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int RpcEpResolveBinding(void* p0, void* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("RPCRT4.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int RpcBindingFromStringBindingW(ushort* p0, void** p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("RPCRT4.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int RpcStringBindingComposeW(ushort* p0, ushort* p1, ushort* p2, ushort* p3, ushort* p4, ushort** p5);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void free(void* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* malloc(uint p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void DeleteCriticalSection(_RTL_CRITICAL_SECTION* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void AfxThrowOleException(int p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void AfxThrowMemoryException();
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ushort StringGetAt(ATL.an* p0, int p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.aa* StringAppend(ATL.aa* p0, ATL.an* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.aa* StringAppend(ATL.aa* p0, ushort* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.aa* StringAppend(ATL.aa* p0, sbyte p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int StringReplace(ATL.aa* p0, ushort p1, ushort p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int StringReplace(ATL.aa* p0, ushort* p1, ushort* p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int StringFind(ATL.aa* p0, ushort p1, int p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.aa* StringMakeUpper(ATL.aa* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.aa* StringMakeLower(ATL.aa* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.aa* StringTrimChars(ATL.aa* p0, ushort* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.aa* StringMid(ATL.aa* p0, ATL.aa* p1, int p2, int p3);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.aa* StringLeft(ATL.aa* p0, ATL.aa* p1, int p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.aa* StringRight(ATL.aa* p0, ATL.aa* p1, int p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ushort* StringGetBuffer(ATL.aa* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void StringConcatenate(ATL.an* p0, ushort* p1, int p2, ushort* p3, int p4);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.aa* StringConstruct(ATL.aa* p0, ATL.IAtlStringMgr* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.IAtlStringMgr* StringGetManager(ATL.aa* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int StringCompare(ATL.aa* p0, ushort* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ADVAPI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int CloseServiceHandle(SC_HANDLE__* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ADVAPI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int StartServiceW(SC_HANDLE__* p0, uint p1, ushort** p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ADVAPI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int QueryServiceStatus(SC_HANDLE__* p0, _SERVICE_STATUS* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ADVAPI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe SC_HANDLE__* OpenServiceW(SC_HANDLE__* p0, ushort* p1, uint p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ADVAPI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe SC_HANDLE__* OpenSCManagerW(ushort* p0, ushort* p1, uint p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int FreeLibrary(HINSTANCE__* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe uint FormatMessageW(uint p0, void* p1, uint p2, uint p3, ushort* p4, uint p5, sbyte** p6);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe HINSTANCE__* LoadLibraryExW(ushort* p0, void* p1, uint p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ACTIVEDS.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int FreeADsMem(void* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ole32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int CoCreateInstance(_GUID* p0, IUnknown* p1, uint p2, _GUID* p3, void** p4);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ACTIVEDS.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int ADsEncodeBinaryData(byte* p0, uint p1, ushort** p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ole32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int CLSIDFromString(ushort* p0, _GUID* p1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("OLEAUT32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	internal static extern unsafe ushort* SysAllocString(ushort* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("OLEAUT32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int VariantClear(tagVARIANT* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("OLEAUT32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void VariantInit(tagVARIANT* p0);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ACTIVEDS.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	internal static extern unsafe int ADsGetObject(ushort* p0, _GUID* p1, void** p2);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", SetLastError = true)]
+	[DllImport("ACTIVEDS.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe int ADsOpenObject(ushort* p0, ushort* p1, ushort* p2, uint p3, _GUID* p4, void** p5);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ADVAPI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe int RegOpenKeyExW(HKEY__* p0, ushort* p1, uint p2, uint p3, HKEY__** p4);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern void SetLastError(uint p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe ushort* wcsncpy(ushort* p0, ushort* p1, uint p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ADVAPI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int LookupAccountSidW(ushort* p0, void* p1, ushort* p2, uint* p3, ushort* p4, uint* p5, _SID_NAME_USE* p6);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ADVAPI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe int ConvertStringSidToSidW(ushort* p0, void** p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe ATL.aa* StringAppend(ATL.aa* p0, ushort p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int StringPtrMapLookup(CMapStringToPtr* p0, ushort* p1, void** p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe int FindClose(void* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("OLEAUT32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void SysFreeString(ushort* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* FindFirstFileW(ushort* p0, _WIN32_FIND_DATAW* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe __POSITION* StringListAddHead(CStringList* p0, ATL.aa* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int EvtGetPublisherMetadataProperty(void* p0, _EVT_PUBLISHER_METADATA_PROPERTY_ID p1, uint p2, uint p3, _EVT_VARIANT* p4, uint* p5);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void** PtrMapIndex(CMapPtrToPtr* p0, void* p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ADVAPI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe int ConvertSidToStringSidW(void* p0, ushort** p1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	internal static extern unsafe uint wcsftime(ushort* p0, uint p1, ushort* p2, tm* p3);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe ATL.aa* StringAssign(ATL.aa* p0, sbyte* p1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	internal static extern unsafe ATL.aa* StringConstruct(ATL.aa* p0, sbyte* p1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	internal static extern unsafe int FileTimeToLocalFileTime(_FILETIME* p0, _FILETIME* p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	internal static extern unsafe int FileTimeToSystemTime(_FILETIME* p0, _SYSTEMTIME* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe long _mktime64(tm* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int EvtFormatMessage(void* p0, void* p1, uint p2, uint p3, _EVT_VARIANT* p4, uint p5, uint p6, ushort* p7, uint* p8);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe void* EvtOpenPublisherMetadata(void* p0, ushort* p1, ushort* p2, uint p3, uint p4);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* EvtNextEventMetadata(void* p0, uint p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* EvtOpenEventMetadataEnum(void* p0, uint p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int EvtGetEventMetadataProperty(void* p0, _EVT_EVENT_METADATA_PROPERTY_ID p1, uint p2, uint p3, _EVT_VARIANT* p4, uint* p5);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void PtrMapGetNextAssoc(CMapPtrToPtr* p0, __POSITION** p1, void** p2, void** p3);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void PtrMapRemoveAll(CMapPtrToPtr* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int EvtGetChannelConfigProperty(void* p0, _EVT_CHANNEL_CONFIG_PROPERTY_ID p1, uint p2, uint p3, _EVT_VARIANT* p4, uint* p5);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* EvtOpenChannelConfig(void* p0, ushort* p1, uint p2);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe void* EvtOpenSession(_EVT_LOGIN_CLASS p0, void* p1, uint p2, uint p3);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe int EvtGetLogInfo(void* p0, _EVT_LOG_PROPERTY_ID p1, uint p2, _EVT_VARIANT* p3, uint* p4);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* EvtOpenLog(void* p0, ushort* p1, uint p2);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void PtrListRemoveAll(CPtrList* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe int EvtClearLog(void* p0, ushort* p1, ushort* p2, uint p3);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int EvtSeek(void* p0, long p1, void* p2, uint p3, uint p4);
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe __POSITION* PtrListAddTail(CPtrList* p0, void* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* PtrListRemoveHead(CPtrList* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void PtrListDestroy(CPtrList* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe CPtrList* PtrListConstruct(CPtrList* p0, int p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe void* CreateEventW(_SECURITY_ATTRIBUTES* p0, int p1, int p2, ushort* p3);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	internal static extern unsafe int EvtRender(void* p0, void* p1, uint p2, uint p3, void* p4, uint* p5, uint* p6);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int EvtNext(void* p0, uint p1, void** p2, uint p3, uint p4, uint* p5);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* EvtQuery(void* p0, ushort* p1, ushort* p2, uint p3);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe int CloseHandle(void* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("ole32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int CoInitialize(void* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int StringPtrMapRemoveKey(CMapStringToPtr* p0, ushort* p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("RPCRT4.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe int UuidToStringW(_GUID* p0, ushort** p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("SHLWAPI.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int StrToIntExW(ushort* p0, int p1, int* p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void** StringPtrMapIndex(CMapStringToPtr* p0, ushort* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int StringMapLookup(CMapStringToString* p0, ushort* p1, ATL.aa* p2);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe void LeaveCriticalSection(_RTL_CRITICAL_SECTION* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe __POSITION* StringListAddTail(CStringList* p0, ATL.aa* p1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	internal static extern unsafe __POSITION* StringListFind(CStringList* p0, ushort* p1, __POSITION* p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void EnterCriticalSection(_RTL_CRITICAL_SECTION* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.aa* StringConstruct(ATL.aa* p0, ushort* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int _localtime64_s(tm* p0, long* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe long _time64(long* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MonitorDataManager.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void DestroyMonitorDataManager(IMonitorDataManager* p0);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	internal static extern unsafe void StringPtrMapRemoveAll(CMapStringToPtr* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void StringPtrMapGetNextAssoc(CMapStringToPtr* p0, __POSITION** p1, ATL.aa* p2, void** p3);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern void Sleep(uint p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MonitorDataManager.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe IMonitorDataManager* CreateMonitorDataManager();
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe int EvtClose(void* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* EvtCreateRenderContext(uint p0, ushort** p1, uint p2);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	internal static extern unsafe void InitializeCriticalSection(_RTL_CRITICAL_SECTION* p0);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	internal static extern unsafe ATL.aa* StringMapIndex(CMapStringToString* p0, ushort* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern void AfxThrowInvalidArgException();
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.aa* StringConstruct(ATL.aa* p0, ATL.aa* p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe __POSITION* StringListAddTail(CStringList* p0, ushort* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void StringListRemoveAll(CStringList* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe int StringToInt(ushort* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe int wcscpy_s(ushort* p0, uint p1, ushort* p2);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern uint GetLastError();
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int WinAppInitInstance(CWinApp* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe void DeleteArray(void* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void WinAppDestroy(CWinApp* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe CWinApp* WinAppConstruct(CWinApp* p0, ushort* p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	internal static extern unsafe void StringMapDestroy(CMapStringToString* p0);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	internal static extern unsafe CMapStringToString* StringMapConstruct(CMapStringToString* p0, int p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe void PtrMapDestroy(CMapPtrToPtr* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe CMapPtrToPtr* PtrMapConstruct(CMapPtrToPtr* p0, int p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe void StringPtrMapDestroy(CMapStringToPtr* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe CMapStringToPtr* StringPtrMapConstruct(CMapStringToPtr* p0, int p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	internal static extern unsafe void StringListDestroy(CStringList* p0);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	internal static extern unsafe CStringList* StringListConstruct(CStringList* p0, int p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int StringGetLength(ATL.an* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	internal static extern unsafe ATL.aa* StringAssign(ATL.aa* p0, ATL.aa* p1);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* @new(uint p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe void delete(void* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern int SwitchToThread();
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int InterlockedCompareExchange(int* p0, int p1, int p2);
@@ -840,10 +840,10 @@ internal unsafe partial class Module1
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	internal static extern int AfxIsModuleDll();
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe HINSTANCE__* AfxGetInstanceHandleHelper();
@@ -856,7 +856,7 @@ internal unsafe partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* _getFiberPtrId();
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void _amsg_exit(int p0);
@@ -865,17 +865,17 @@ internal unsafe partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void __security_init_cookie();
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void _cexit();
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern void terminate();
@@ -1114,9 +1114,9 @@ internal unsafe partial class Module1
 			num4++;
 			ss = num4;
 		}
-		DLib.v2.DBase mainDBase = DLib.v2.DLibAPI.GetMainDBase();
+		DLibCommon.Interfaces.IDBase mainDBase = DLibConnector.DLibAPI.GetMainDBase();
 		LANDETROLog.LogInfo("1");
-		DLib.v2.DTable table = mainDBase.GetTable("events");
+		DLibCommon.Interfaces.IDTable table = mainDBase.GetTable("events");
 		LANDETROLog.LogInfo("2");
 		// If the events table cannot be opened, no slot is written and the extractor keeps its
 		// previous column mapping.
@@ -1403,7 +1403,7 @@ internal unsafe partial class Module1
 	/// return value is 1 only when the conversion threw. Values that simply fail TryParse are
 	/// skipped silently and still return 0.
 	/// </summary>
-	internal unsafe static int SetSysTagValue(VistaExtractor* p, DLib.v2.DRow _row, int _fieldIndex, string _tagValue)
+	internal unsafe static int SetSysTagValue(VistaExtractor* p, DLibCommon.Row.DRow _row, int _fieldIndex, string _tagValue)
 	{
 		string _columnName = default(string);
 		string text = null;
@@ -1427,7 +1427,7 @@ internal unsafe partial class Module1
 				{
 					if (int.TryParse(_tagValue, out var result2))
 					{
-						_row.SetValue(_columnName, DLib.Common.ByteConverter.ToByteArray(result2));
+						_row.SetValue(_columnName, DLibCommon.ByteConverter.ToByteArray(result2));
 					}
 					break;
 				}
@@ -1442,14 +1442,14 @@ internal unsafe partial class Module1
 						long value = 0L;
 						if (long.TryParse(text, NumberStyles.HexNumber, NumberFormatInfo.InvariantInfo, out value))
 						{
-							_row.SetValue(_columnName, DLib.Common.ByteConverter.ToByteArray(value));
+							_row.SetValue(_columnName, DLibCommon.ByteConverter.ToByteArray(value));
 						}
 						break;
 					}
 					long value2 = 0L;
 					if (long.TryParse(_tagValue, out value2))
 					{
-						_row.SetValue(_columnName, DLib.Common.ByteConverter.ToByteArray(value2));
+						_row.SetValue(_columnName, DLibCommon.ByteConverter.ToByteArray(value2));
 					}
 					break;
 				}
@@ -1458,11 +1458,11 @@ internal unsafe partial class Module1
 					// DateTime.Parse throws on text it cannot read. The exception is caught below
 					// and turned into a return value of 1 with an error log entry.
 					DateTime value3 = DateTime.Parse(_tagValue);
-					_row.SetValue(_columnName, DLib.Common.ByteConverter.ToByteArray(value3));
+					_row.SetValue(_columnName, DLibCommon.ByteConverter.ToByteArray(value3));
 					break;
 				}
 				case TypeCode.String:
-					_row.SetValue(_columnName, DLib.Common.ByteConverter.ToByteArray(_tagValue));
+					_row.SetValue(_columnName, DLibCommon.ByteConverter.ToByteArray(_tagValue));
 					break;
 				}
 			}
@@ -1474,7 +1474,7 @@ internal unsafe partial class Module1
 			return result;
 		}
 		// A column that has no entry in the type map receives the raw tag text as a string.
-		_row.SetValue(_columnName, DLib.Common.ByteConverter.ToByteArray(_tagValue));
+		_row.SetValue(_columnName, DLibCommon.ByteConverter.ToByteArray(_tagValue));
 		return result;
 	}
 
@@ -2148,7 +2148,7 @@ internal unsafe partial class Module1
 	}
 
 	[SecurityCritical]
-	internal unsafe static int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, delegate*<void>** __ponexitend_e, delegate*<void>** __ponexitbegin_e)
+	internal unsafe static int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, void*** __ponexitend_e, void*** __ponexitbegin_e)
 	{
 		bool flag = true;
 		delegate*<void> registered = null;
@@ -2167,8 +2167,8 @@ internal unsafe partial class Module1
 					// Both ends of the exit list are stored encoded, so they must be decoded
 					// before any pointer arithmetic and encoded again once the new entry is in
 					// place.
-					delegate*<void>* ptr = (delegate*<void>*)DecodePointer(*__ponexitbegin_e);
-					delegate*<void>* ptr2 = (delegate*<void>*)DecodePointer(*__ponexitend_e);
+					void** ptr = (void**)DecodePointer(*__ponexitbegin_e);
+					void** ptr2 = (void**)DecodePointer(*__ponexitend_e);
 					// The distance in bytes between the two ends, which is the number of used
 					// slots times four, since every slot holds one 4-byte function pointer.
 					int num2 = (int)((nint)ptr2 - (nint)ptr);
@@ -2187,8 +2187,8 @@ internal unsafe partial class Module1
 							IntPtr intPtr = Marshal.ReAllocHGlobal(new IntPtr(ptr), new IntPtr((int)(num3 + num4)));
 							// The end pointer is rebuilt from the old used byte count because the
 							// reallocated block may sit at a new address.
-							ptr2 = (delegate*<void>*)((nint)intPtr.ToPointer() + num2);
-							ptr = (delegate*<void>*)intPtr.ToPointer();
+							ptr2 = (void**)((nint)intPtr.ToPointer() + num2);
+							ptr = (void**)intPtr.ToPointer();
 							uint num7 = *__pexit_list_size;
 							// The slot count grows by the same amount as the bytes, capped at 512
 							// slots, so the size stays equal to the byte size divided by four.
@@ -2203,16 +2203,16 @@ internal unsafe partial class Module1
 							IntPtr intPtr4 = Marshal.ReAllocHGlobal(new IntPtr(ptr), new IntPtr((int)(*__pexit_list_size * 4 + 8)));
 							// The end pointer keeps its offset from the start of the block while
 							// the block moves.
-							ptr2 = (delegate*<void>*)((nint)intPtr4.ToPointer() - (nint)ptr + (nint)ptr2);
-							ptr = (delegate*<void>*)intPtr4.ToPointer();
+							ptr2 = (void**)((nint)intPtr4.ToPointer() - (nint)ptr + (nint)ptr2);
+							ptr = (void**)intPtr4.ToPointer();
 							*__pexit_list_size = *__pexit_list_size + 4;
 						}
 					}
-					*ptr2 = func;
+					*ptr2 = (void*)func;
 					ptr2++;
 					registered = func;
-					*__ponexitbegin_e = (delegate*<void>*)EncodePointer(ptr);
-					*__ponexitend_e = (delegate*<void>*)EncodePointer(ptr2);
+					*__ponexitbegin_e = (void**)EncodePointer(ptr);
+					*__ponexitend_e = (void**)EncodePointer(ptr2);
 				}
 				catch (OutOfMemoryException)
 				{
@@ -2247,7 +2247,7 @@ internal unsafe partial class Module1
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
 			// The begin and end pointers start out equal, which marks an empty list, and are kept
 			// encoded just like _atexit_helper expects.
-			vc = (delegate*<void>*)(void*)EncodePointer(intPtr.ToPointer());
+			vc = (void**)EncodePointer(intPtr.ToPointer());
 			vd = vc;
 			vb = 32u;
 			result = 1;
@@ -2263,7 +2263,7 @@ internal unsafe partial class Module1
 		if (EnsureGlobalLock() == result)
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			__onexitbegin_app_domain = (delegate*<void>*)(void*)EncodePointer(intPtr.ToPointer());
+			__onexitbegin_app_domain = (void**)EncodePointer(intPtr.ToPointer());
 			__onexitend_app_domain = __onexitbegin_app_domain;
 			__exit_list_size_app_domain = 32u;
 		}

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data.SqlServerCe;
 
-using PacketCommon;
 using DLibCommon.DataSourceManagers;
 using DLibCommon;
 using CheckAdmin;
@@ -320,10 +319,9 @@ namespace EvtMgrs
 
                     if (nb > 0)
                     {
-                        query = query.Substring(0, nb);
-                        // query has already been truncated at nb, so this Substring reads past its
-                        // end and throws. The outer catch then returns false.
+                        // The part after '@' is taken before query is cut there.
                         user = query.Substring(nb + 1);
+                        query = query.Substring(0, nb);
                         query = String.Format("{0}\\{1}", user, query);
                     }
                 }

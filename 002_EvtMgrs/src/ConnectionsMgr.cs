@@ -9,7 +9,6 @@ using System.Collections;
 using Microsoft.Win32;
 
 using selmcrmi;
-using selmcrmi.Tasks;
 using selmcrmi.ComputersSettings;
 
 namespace EvtMgrs

@@ -59,10 +59,9 @@ namespace EvtMgrs
 
                 while (start < descCount)
                 {
-                    // Math.Max picks the whole remaining range every time, so the loop makes one
-                    // fetch no matter how large the chunk is. For example, count 5000 with start 0
-                    // gives end 4999.
-                    long end = Math.Max(descCount - 1, start + chunk);
+                    // Each fetch ends a chunk past its start, or at the last row when fewer remain.
+                    // For example, count 1500 with start 0 gives end 1000, then 1001 to 1499.
+                    long end = Math.Min(descCount - 1, start + chunk);
 
                     List<DRow> descList = DLibConnector.DLibAPI.TableGetRows(descTable,
                         start, end, descQueryStr);

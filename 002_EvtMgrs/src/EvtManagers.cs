@@ -1,4 +1,3 @@
-using RemotePad;
 
 namespace EvtMgrs
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using RemotePad;
 using System.Xml.Serialization;
 
 namespace EvtMgrs

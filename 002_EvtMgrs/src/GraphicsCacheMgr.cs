@@ -6,16 +6,12 @@ using System.Collections;
 using System.Threading;
 using System.Net;
 using selmcrmi;
-using Logger;
-using FileMgts;
-using DBMgts;
 using Encryption;
 using System.ComponentModel;
 using System.Collections.Generic;
 using SqliteCacheRepositories;
 using SqliteCacheRepositories.Model;
 using SqliteCacheRepositories.Data;
-using LANDETRO.AdminCheckerEngine;
 using System.Linq;
 using System.Timers;
 using System.IO;
@@ -118,6 +114,7 @@ namespace EvtMgrs
             StartMaintainLongonsEvents();
             StartMaintainServicesEvents();
             StartMaintainNetFilteringEvents();
+            StartMaintainNSMEvents(CreateNSMeventsConnection());
         }
 
         /// <summary>

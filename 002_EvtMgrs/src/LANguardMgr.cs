@@ -4,7 +4,6 @@ using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
 using System.IO;
-using LANDETRO.Mass.GraphicsCache.Managers;
 
 namespace EvtMgrs
 {

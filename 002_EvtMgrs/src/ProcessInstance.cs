@@ -3,9 +3,6 @@ using System.IO;
 using System.ServiceProcess;
 using System.Runtime.InteropServices;
 using System.Globalization;
-using LANDETRO.Mass.DistributedInfo;
-using LANDETRO.Mass.GraphicsCache.Managers;
-using LANDETRO.Mass.SqliteCacheRepositories;
 
 namespace EvtMgrs
 {

@@ -4,9 +4,6 @@ using System.Collections;
 using System.ServiceProcess;
 using System.Diagnostics;
 using System.Globalization;
-using LANDETRO.Mass.DistributedInfo;
-using LANDETRO.Mass.GraphicsCache.Managers;
-using LANDETRO.Mass.SqliteCacheRepositories;
 
 
 

@@ -9,6 +9,16 @@ namespace EvtMgrs
         getValue
     }
 
+    /// <summary>
+    /// The token elevation types of a process start event, numbered as the event reports them.
+    /// </summary>
+    enum ProcessTraceElevationType
+    {
+        Default = 1,
+        Elevated = 2,
+        Limited = 3
+    }
+
 
     /// <summary>
     /// Sequential Unicode layout with LPWStr strings, matching the native NETRESOURCE structure
