@@ -120,6 +120,20 @@ namespace Tests
         }
 
         [Fact]
+        public void TheSmallFallbackGrowthCountsOnlyTheBytesItAdds()
+        {
+            // A full list whose doubled byte size overflows an int: the first reallocation fails
+            // and the 8-byte fallback is taken.
+            uint size = 0x1FFFFF00;
+            byte* block = (byte*)Marshal.AllocHGlobal((int)(size * 4));
+            void** begin = (void**)Module1.EncodePointer(block);
+            void** end = (void**)Module1.EncodePointer(block + size * 4);
+            Assert.Equal(0, Module1._atexit_helper(&A, &size, &end, &begin));
+            Marshal.FreeHGlobal((IntPtr)Module1.DecodePointer(begin));
+            Assert.Equal(0x1FFFFF02u, size);
+        }
+
+        [Fact]
         public void WithoutTheGlobalLockNothingIsRegistered()
         {
             int count = Module1.GlobalLockCount;

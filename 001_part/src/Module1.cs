@@ -2205,7 +2205,8 @@ internal unsafe partial class Module1
 							// the block moves.
 							ptr2 = (void**)((nint)intPtr4.ToPointer() - (nint)ptr + (nint)ptr2);
 							ptr = (void**)intPtr4.ToPointer();
-							*__pexit_list_size = *__pexit_list_size + 4;
+							// The size grows by the same 8 bytes, still counted in 4-byte units.
+							*__pexit_list_size = *__pexit_list_size + 2;
 						}
 					}
 					*ptr2 = (void*)func;
