@@ -263,14 +263,24 @@ namespace DLibCommon.DataSourceManagers
             return rows.Skip((int)first).Take((int)(last - first + 1)).Select(r => new DRow(r)).ToList();
         }
 
+        /// <summary>A row made for the same table of another database is copied in by column name.</summary>
         public void Insert(List<DRow> rows)
         {
             lock (dBase.DataSet)
             {
                 foreach (DRow row in rows)
-                    Table.Rows.Add(row.Row);
+                    Table.Rows.Add(row.Row.Table == Table ? row.Row : Copy(row.Row));
                 dBase.Save();
             }
+        }
+
+        private System.Data.DataRow Copy(System.Data.DataRow row)
+        {
+            System.Data.DataRow copy = Table.NewRow();
+            foreach (System.Data.DataColumn column in row.Table.Columns)
+                if (Table.Columns.Contains(column.ColumnName))
+                    copy[column.ColumnName] = row[column];
+            return copy;
         }
     }
 }

@@ -83,25 +83,33 @@ namespace Tests
         [Fact]
         public void MergeAddsTheOtherCacheAndMapsItsIds()
         {
-            string source = TestData.NewFolder();
-            DescriptionsMgrEx sourceMgr = new DescriptionsMgrEx();
-            sourceMgr.AddDescription(4624, "Pub", "6.1", 1033, 1, 0, "An account was logged on.", "", "", out int sourceId);
-            sourceMgr.SynchronizeDescriptions();
-
             TestData.NewFolder();
             DescriptionsMgrEx destination = new DescriptionsMgrEx();
+            destination.AddDescription(4634, "Pub", "6.1", 1033, 0, 0, "An account was logged off.", "", "", out int sharedId);
+            DConnectionInfo other = new DConnectionInfo { Path = selmcrmi.Config.DataFolder, Name = "other" };
+            DescriptionsMgrEx source = new DescriptionsMgrEx(other);
+            source.AddDescription(4624, "Pub", "6.1", 1033, 1, 0, "An account was logged on.", "", "", out int sourceId);
+            source.AddDescription(4634, "Pub", "6.1", 1033, 0, 0, "An account was logged off.", "", "", out int sourceSharedId);
+
             Dictionary<int, int> mapping;
-            Assert.True(destination.MergeWith(new DescriptionsMgrEx(new DConnectionInfo { Path = source, Name = "main" }), out mapping));
-            int destinationId = mapping[sourceId];
-            Assert.True(new DescriptionsMgrEx().DoesDescriptionExist(4624, "Pub", "6.1", 1033, 0, 1, out int found));
-            Assert.Equal(destinationId, found);
+            Assert.True(destination.MergeWith(source, out mapping));
+            Assert.Equal(sharedId, mapping[sourceSharedId]);
+            // The source's unsaved descriptions are saved in its own database.
+            Assert.True(new DescriptionsMgrEx(other).DoesDescriptionExist(4624, "Pub", "6.1", 1033, 0, 1, out int found));
+            Assert.Equal(sourceId, found);
+            Assert.True(new DescriptionsMgrEx().DoesDescriptionExist(4624, "Pub", "6.1", 1033, 0, 1, out found));
+            Assert.Equal(mapping[sourceId], found);
         }
 
         [Fact]
-        public void ADatabaseThatCannotBeOpenedMakesTheConstructorThrow()
+        public void ADatabaseThatCannotBeOpenedOrReadMakesTheConstructorThrow()
         {
             TestData.NewFolder();
             Assert.ThrowsAny<System.Exception>(() => new DescriptionsMgrEx(new DConnectionInfo { Path = "/nonexistent/folder", Name = "x" }));
+            List<DRow> rows = DLibAPI.MainDBaseCreateNRows("descriptions", 1);
+            rows[0].SetValue("event id", ByteConverter.ToByteArray(1));
+            DLibAPI.GetMainDBase().GetTable("descriptions").Insert(rows);
+            Assert.ThrowsAny<System.Exception>(() => new DescriptionsMgrEx());
         }
 
         // Job 3

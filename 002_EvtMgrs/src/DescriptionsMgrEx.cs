@@ -37,6 +37,10 @@ namespace EvtMgrs
         /// Indicate null for connecting to the main database.
         /// </summary>
         private DConnectionInfo connInfo;
+        /// <summary>
+        /// Taken by every merge before the two caches' locks.
+        /// </summary>
+        private static readonly object mergeLock = new object();
 
         public string DatabaseID { get; private set; }
 
@@ -54,7 +58,7 @@ namespace EvtMgrs
                 generator = new Random();
                 connInfo = connectionInfo;
                 // RetrieveConnection throws when no database is returned, so the null check below
-                // never skips loading; a failed connection escapes the constructor as an
+                // never skips loading; a failed connection or load escapes the constructor as an
                 // exception.
                 IDBase dBase = RetrieveConnection();
                 if (dBase != null)
@@ -175,9 +179,8 @@ namespace EvtMgrs
                     List<DRow> rowsArr = null;
                     try
                     {
-                        // The table is always taken from the main database, even when connInfo
-                        // names another one.
-                        dBase = DLibAPI.GetMainDBase();
+                        // The table is taken from the database that connInfo names, the main one
+                        // when it is null.
                         tblDescriptions = dBase.GetTable("descriptions");
                     }
                     catch (Exception e)
@@ -376,9 +379,10 @@ namespace EvtMgrs
                 }
                 catch (Exception exc)
                 {
-                    // Errors are only logged, so the cache may be partly loaded or empty after a
-                    // failure.
+                    // Errors are logged and thrown on, so no caller goes on with a partly loaded
+                    // or empty cache.
                     LANDETROLog.LogError("ERROR: unexpected error loading descriptions from storage:{0}, {1}", exc.Message, exc.InnerException != null ? exc.InnerException.Message : "");
+                    throw;
                 }
         }
 
@@ -437,6 +441,9 @@ namespace EvtMgrs
         /// <returns>true - if successful, false otherwise</returns>
         public bool MergeWith(DescriptionsMgrEx sourceDescriptionCache, out Dictionary<int, int> sourceIDsIntoDestinationMapping)
         {
+            // One merge at a time, so two caches merged into each other cannot each hold one lock
+            // and wait for the other.
+            lock (mergeLock)
             lock (this)
             {
                 sourceIDsIntoDestinationMapping = new Dictionary<int, int>();
@@ -464,9 +471,10 @@ namespace EvtMgrs
                     foreach (DescriptionEntryEx crtDescription in sourceDescriptionCache.lstDescriptions.Values)
                     {
                         sDescId = crtDescription.DescriptionID;
-                        // add the current description
+                        // add the current description, or map it to the one that is already here
                         success = AddDescription(crtDescription.EventID, crtDescription.PublisherName, crtDescription.OSVersion, crtDescription.LanguageID, 
-                            crtDescription.EventVersion, crtDescription.Flags, crtDescription.Description, crtDescription.Template, crtDescription.SourceHash, out retDescriptionID);
+                            crtDescription.EventVersion, crtDescription.Flags, crtDescription.Description, crtDescription.Template, crtDescription.SourceHash, out retDescriptionID)
+                            || DoesDescriptionExist(crtDescription, out retDescriptionID);
                         // abort on errors
                         if (!success)
                         {
