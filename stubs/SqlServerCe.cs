@@ -47,6 +47,8 @@ namespace System.Data.SqlServerCe
             set { Adapter.InsertCommand = value.Command; }
         }
 
+        public bool AcceptChangesDuringUpdate { set { Adapter.AcceptChangesDuringUpdate = value; } }
+
         public DataTable FillSchema(DataTable table, SchemaType type) { return Adapter.FillSchema(table, type); }
 
         public int Update(DataTable table) { return Adapter.Update(table); }

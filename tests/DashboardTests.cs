@@ -14,14 +14,9 @@ namespace Tests
 {
     public class DashboardTests
     {
-        /// <summary>Flushes its buffers on demand; the computer-group cache counts as fresh.</summary>
+        /// <summary>Flushes its buffers on demand, each flush on its own when a write may throw.</summary>
         private class FlushingCacheMgr : GraphicsCacheMgr
         {
-            public FlushingCacheMgr()
-            {
-                lastCRMICheck = DateTime.Now;
-            }
-
             public void Flush()
             {
                 MaintainCriticalEventsCaches();
@@ -29,6 +24,27 @@ namespace Tests
                 MaintainNetFilteringCaches();
                 MaintainServicesCaches();
             }
+
+            public void FlushEach()
+            {
+                foreach (Action flush in new Action[] { MaintainCriticalEventsCaches, MaintainLogonsCaches, MaintainNetFilteringCaches, MaintainServicesCaches })
+                    Assert.ThrowsAny<Exception>(flush);
+            }
+
+            public string Group(string computer, bool refresh)
+            {
+                if (refresh)
+                    lastCRMICheck = new DateTime(1980, 1, 1);
+                return GetComputerGroupForComputer(computer);
+            }
+        }
+
+        private static void AddOneOfEach(GraphicsCacheMgr mgr)
+        {
+            mgr.AddImportantEvent(0, hour, "SRV01", "Rule", "events", 3);
+            mgr.AddLogonEvent(4624, hour, "SRV01", true, Logon("jsmith", "CORP"));
+            mgr.AddNetworkEvent(5156, hour, "SRV01", "CORP\\jsmith", new List<string> { "", "app.exe", "Inbound", "10.0.0.1", "", "10.0.0.2", "445", "6" });
+            mgr.AddServiceEvent(7036, hour, "SRV01", new List<string> { "Spooler", "running" });
         }
 
         private static readonly DateTime hour = DateTime.Today.AddHours(DateTime.Now.Hour);
@@ -74,6 +90,36 @@ namespace Tests
             mgr.AddImportantEvent(0, hour.AddMinutes(3), "SRV01", "Rule", "events", 3);
             mgr.Flush();
             Assert.Equal(new[] { "3" }, TestData.Dashboard(folder, "SELECT RECORDS FROM CriticalEvents WHERE COMPUTER = 'SRV01'"));
+        }
+
+        [Fact]
+        public void AFailedWriteKeepsTheBufferForTheNextFlush()
+        {
+            string folder = TestData.NewFolder();
+            FlushingCacheMgr mgr = new FlushingCacheMgr();
+            mgr.Flush();
+            string db = Path.Combine(folder, "OperationalDashboard", "dashboard.db");
+            File.WriteAllText(db, "not a database");
+            AddOneOfEach(mgr);
+            mgr.FlushEach();
+            AddOneOfEach(mgr);
+            File.Delete(db);
+            mgr.Flush();
+            foreach (string table in new[] { "CriticalEvents", "Logons", "NetFilterings", "TopServices" })
+                Assert.Equal(new[] { "2" }, TestData.Dashboard(folder, "SELECT RECORDS FROM " + table));
+        }
+
+        [Fact]
+        public void ComputerGroupsAreLookedUpThenRefreshed()
+        {
+            string folder = TestData.NewFolder();
+            FlushingCacheMgr mgr = new FlushingCacheMgr();
+            Assert.Equal("Servers", mgr.Group("SRV01", true));
+            string computers = Path.Combine(folder, "computers.dat");
+            File.WriteAllText(computers, File.ReadAllText(computers).Replace("computer|SRV01|1|", "computer|SRV01|2|"));
+            Assert.Equal("Servers", mgr.Group("srv01", false));
+            Assert.Equal("Workstations", mgr.Group("WS01", true));
+            Assert.Equal("Workstations", mgr.Group("SRV01", false));
         }
 
         [Fact]

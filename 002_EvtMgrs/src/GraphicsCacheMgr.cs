@@ -497,7 +497,8 @@ namespace EvtMgrs
                     lastCRMICheck = DateTime.Now;
                     lock (cacheComputerGroupInfo)
                     {
-                        foreach (string key in cacheComputerGroupInfo.Keys)
+                        // The keys are copied, as each fresh group is written back.
+                        foreach (string key in new ArrayList(cacheComputerGroupInfo.Keys))
                         {
                             crmiChecker = GetComputerInfoFromCRMI(key);
                             if (key == _computer.ToUpperInvariant())
@@ -508,8 +509,13 @@ namespace EvtMgrs
                                 if (string.IsNullOrEmpty(crmiChecker))
                                     result = (string)cacheComputerGroupInfo[key];
                             }
+                            if (!string.IsNullOrEmpty(crmiChecker))
+                                cacheComputerGroupInfo[key] = crmiChecker;
                         }
                     }
+                    // A computer not cached yet is looked up as between refreshes.
+                    if (!cacheComputerGroupInfo.ContainsKey(_computer.ToUpperInvariant()))
+                        result = GetComputerGroupForComputer(_computer);
                 }
                 else
                 {
@@ -597,7 +603,7 @@ namespace EvtMgrs
                     // Equal events collapse into one row with Records set to their count. For
                     // example, three identical events in the 14:00 hour become one row with
                     // Records = 3.
-                    bufferCriticalEvents = bufferCriticalEvents.GroupBy(l => new
+                    IEnumerable<CriticalEvent> groupedCriticalEvents = bufferCriticalEvents.GroupBy(l => new
                     {
                       l.EventDate,
                       l.ComputerGroup,
@@ -619,9 +625,10 @@ namespace EvtMgrs
                     // The grouping is lazy and is evaluated during the write, still inside the
                     // lock, so Add calls wait until the write finishes.
                     ICriticalEventRepository criticalEventRepo = new CriticalEventRepository();
-                    criticalEventRepo.UpdateOrInsertMultipleCriticalEvents(bufferCriticalEvents);
+                    criticalEventRepo.UpdateOrInsertMultipleCriticalEvents(groupedCriticalEvents);
 
-                    // Reset to a List so that the casts in AddImportantEvent keep working.
+                    // Reset to a List so that the casts in AddImportantEvent keep working. A write
+                    // that throws leaves the buffer as it was, for the next flush.
                     bufferCriticalEvents = new List<CriticalEvent>();
                 }
 
@@ -662,7 +669,7 @@ namespace EvtMgrs
                 {
                     // Logons with the same hour, work-hours flag, outcome, user and computer
                     // become one row with a Records count.
-                    bufferLogons = bufferLogons.GroupBy(l => new
+                    IEnumerable<Logon> groupedLogons = bufferLogons.GroupBy(l => new
                     {
                       l.EventDate,
                       l.InWorkHours,
@@ -680,7 +687,7 @@ namespace EvtMgrs
                     });
 
                     ILogonsRepository logonsRepo = new LogonsRepository();
-                    logonsRepo.UpdateOrInsertMultipleLogons(bufferLogons);
+                    logonsRepo.UpdateOrInsertMultipleLogons(groupedLogons);
 
                     // Reset to a List so that the cast in AddLogonEvent keeps working.
                     bufferLogons = new List<Logon>();
@@ -723,7 +730,7 @@ namespace EvtMgrs
                 Monitor.Enter(lockerNetFiltering, ref lockTaken);
                 if (bufferNetFilterings.Any())
                 {
-                    bufferNetFilterings = bufferNetFilterings.GroupBy(l => new
+                    IEnumerable<NetFiltering> groupedNetFilterings = bufferNetFilterings.GroupBy(l => new
                     {
                       l.EventDate,
                       l.ApplicationName,
@@ -749,7 +756,7 @@ namespace EvtMgrs
                     });
 
                     INetFilteringRepository netfilteringRepo = new NetFilteringRepository();
-                    netfilteringRepo.UpdateOrInsertMultipleNetFilterings(bufferNetFilterings);
+                    netfilteringRepo.UpdateOrInsertMultipleNetFilterings(groupedNetFilterings);
 
                     // Reset to a List so that the cast in AddNetworkEvent keeps working.
                     bufferNetFilterings = new List<NetFiltering>();
@@ -781,7 +788,7 @@ namespace EvtMgrs
             {
                 try
                 {
-                    if ((DateTime.Now - lastMaintenancePerformed).TotalSeconds >= MAINTENANCE_INTERVAL)
+                    if ((DateTime.Now - lastMaintenancePerformed).TotalHours >= MAINTENANCE_INTERVAL)
                     {
                         DateTime maxTime = DateTime.Now.AddDays(-MAINTENANCE_TIMEFRAME);
 
@@ -846,7 +853,7 @@ namespace EvtMgrs
                 Monitor.Enter(lockerTopService, ref lockTaken);
                 if (bufferTopServices.Any())
                 {
-                    bufferTopServices = bufferTopServices.GroupBy(l => new
+                    IEnumerable<TopService> groupedTopServices = bufferTopServices.GroupBy(l => new
                     {
                         l.EventDate,
                         l.Flag,
@@ -862,7 +869,7 @@ namespace EvtMgrs
                     });
 
                     ITopServicesRepository topserviceRepo = new TopServicesRepository();
-                    topserviceRepo.UpdateOrInsertMultipleTopServices(bufferTopServices);
+                    topserviceRepo.UpdateOrInsertMultipleTopServices(groupedTopServices);
 
                     // Reset to a List so that the cast in AddServiceEvent keeps working.
                     bufferTopServices = new List<TopService>();
@@ -938,6 +945,15 @@ namespace EvtMgrs
             MaintainCriticalEventsCaches();
         }
 
+        /// <summary>
+        /// Logs what a flush or purge on a worker threw.
+        /// </summary>
+        private void maintainWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null)
+                LANDETROLog.LogException(e.Error);
+        }
+
         private void maintainLogonsTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             ((Timer)sender).Stop();
@@ -990,6 +1006,7 @@ namespace EvtMgrs
         {
             maintainLogonsWorker = new BackgroundWorker();
             maintainLogonsWorker.DoWork += new DoWorkEventHandler(maintainLogonsWorker_DoWork);
+            maintainLogonsWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(maintainWorker_RunWorkerCompleted);
 
             Timer maintainLogonsTimer = new Timer(5000);
             maintainLogonsTimer.Elapsed += new System.Timers.ElapsedEventHandler(maintainLogonsTimer_Elapsed);
@@ -1003,6 +1020,7 @@ namespace EvtMgrs
         {
             maintainCriticalEventsWorker = new BackgroundWorker();
             maintainCriticalEventsWorker.DoWork += new DoWorkEventHandler(maintainCriticalEventsWorker_DoWork);
+            maintainCriticalEventsWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(maintainWorker_RunWorkerCompleted);
 
             Timer maintainCriticalEventsTimer = new Timer(5000);
             maintainCriticalEventsTimer.Elapsed += new ElapsedEventHandler(maintainCriticalEventsTimer_Elapsed);
@@ -1013,6 +1031,7 @@ namespace EvtMgrs
         {
             maintainNetFilteringsWorker = new BackgroundWorker();
             maintainNetFilteringsWorker.DoWork += new DoWorkEventHandler(maintainNetFilteringsWorker_DoWork);
+            maintainNetFilteringsWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(maintainWorker_RunWorkerCompleted);
 
             Timer maintainNetFilteringsTimer = new Timer(5000);
             maintainNetFilteringsTimer.Elapsed += new ElapsedEventHandler(maintainNetFilteringsTimer_Elapsed);
@@ -1040,6 +1059,7 @@ namespace EvtMgrs
         {
             maintainTopServicesWorker = new BackgroundWorker();
             maintainTopServicesWorker.DoWork += new DoWorkEventHandler(maintainTopServicesWorker_DoWork);
+            maintainTopServicesWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(maintainWorker_RunWorkerCompleted);
 
             Timer maintainTopServicesTimer = new Timer(5000);
             maintainTopServicesTimer.Elapsed += new ElapsedEventHandler(maintainTopServicesTimer_Elapsed);

@@ -135,6 +135,9 @@ namespace EvtMgrs
                         // discards the inserted rows.
                         adapter.InsertCommand = cb.GetInsertCommand();
                         adapter.InsertCommand.Transaction = tx;
+                        // Rows stay added until the whole table is saved, so a retry after a
+                        // failed row and a rollback of tx inserts them all again.
+                        adapter.AcceptChangesDuringUpdate = false;
 
                         // execute the insert
                         adapter.Update(dataTable);
