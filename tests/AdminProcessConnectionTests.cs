@@ -163,12 +163,16 @@ namespace Tests
             mgr.CloseIdleConnections();
             Assert.False(mgr.Has(remote));
 
+            // The new connection after a failed probe keeps the first caller's reference.
             mgr.OpenConnection("tmp", share, null);
             Directory.Delete("/tmp/" + share);
             Assert.Equal(0, mgr.OpenConnection("tmp", share, null));
             mgr.ReleaseConnection(remote, true, false);
+            Assert.True(mgr.Has(remote));
+            mgr.ReleaseConnection(remote, true, false);
             Assert.False(mgr.Has(remote));
             Assert.Contains("Share doesn't exist anymore", TestData.Log(folder));
+            Assert.Equal(-1, mgr.OpenConnection("tmp", null, null));
         }
 
         [Fact]

@@ -116,17 +116,19 @@ namespace EvtMgrs
         public int OpenConnection(string _machine, string _shareName, string _computerGroup)
         {
             int result = E_FAIL;
+            // A cached entry whose probe failed; a new connection takes it over with its references.
+            ConnectionInfo fail = null;
 
             string remoteName = "\\\\" + _machine + "\\IPC$";
             
-            if (_shareName.Length != 0)
-            {
-                remoteName = "\\\\" + _machine + "\\" + _shareName;
-            }
-
 
             try
             {
+                if (_shareName.Length != 0)
+                {
+                    remoteName = "\\\\" + _machine + "\\" + _shareName;
+                }
+
                 lock (connections)
                 {
                     //open connections
@@ -136,18 +138,19 @@ namespace EvtMgrs
                         //in this case return NO ERROR_SESSION_CREDENTIAL_CONFLICT as well
                         //check if the connection is fine and the share is still there
 
-                        ConnectionInfo fail = (ConnectionInfo)connections[remoteName];
+                        fail = (ConnectionInfo)connections[remoteName];
                         // A cached hit counts as a new reference before the path is probed. If the
-                        // probe fails, the forced release below drops the whole entry.
+                        // probe fails, the forced release below drops the whole entry, and the new
+                        // connection keeps its count, so the other holders' releases still match.
                         result = NO_ERROR;
                         fail.AddReference();
 
                         try
                         {
                             // Turns "\\m\IPC$" into the admin share "\\m\C$" to test reachability.
-                            // For other share names the path is usually unchanged, so the share
-                            // itself is probed.
-                            string localName = remoteName.Replace("IPC", "C");
+                            // For other share names the path is unchanged, so the share itself is
+                            // probed.
+                            string localName = remoteName.EndsWith("\\IPC$") ? remoteName.Substring(0, remoteName.Length - 4) + "C$" : remoteName;
 
                             DirectoryInfo dirInfo = new DirectoryInfo(localName);
 
@@ -283,7 +286,7 @@ namespace EvtMgrs
 
                         
 
-                        ConnectionInfo info = new ConnectionInfo(remoteName);
+                        ConnectionInfo info = fail ?? new ConnectionInfo(remoteName);
 
                         lock (connections)
                         {
@@ -295,9 +298,9 @@ namespace EvtMgrs
                             {
                                 //this should never happen
                                 LANDETROLog.LogInfo("Another thread already opened a connection to  {0}", remoteName);
-                                // Another thread registered the same path first. The retry reuses
-                                // its entry, but this connection has not been cancelled, so it now
-                                // has two callers relying on the same WNet session.
+                                // Another thread registered the same path first. This connection
+                                // is cancelled, without force, and the retry reuses its entry.
+                                WNetCancelConnection2(remoteName, 0, false);
                                 return OpenConnection(_machine, _shareName, _computerGroup);
                             }
                         }
