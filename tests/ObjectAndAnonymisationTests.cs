@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using EvtMgrs;
 using Xunit;
@@ -93,6 +94,14 @@ namespace Tests
             Assert.Equal(0, mgr.GetAnonimyzationFlagsForOS("6"));
             Assert.Null(mgr.GetEventFields(4688, "9.9"));
             Assert.Null(mgr.GetEventFields(1, "6.1"));
+        }
+
+        [Fact]
+        public void LinesWithoutAnEventIdAreSkipped()
+        {
+            string folder = TestData.NewFolder();
+            File.WriteAllText(Path.Combine(folder, "toolcfg_fields.dat"), "\n6.1\n6.1,4688,1\n");
+            Assert.Equal(new[] { 1 }, new EvtEncryptionMgr().GetEventFields(4688, "6.1").fieldPositions);
         }
     }
 }

@@ -55,9 +55,8 @@ namespace EvtMgrs
 
             try
             {
-                // The reader is closed only at the end of the try block. If a line throws, the
-                // file stays open until finalization.
-                System.IO.StreamReader reader =
+                // The reader is closed when the try block is left, also when a line throws.
+                using System.IO.StreamReader reader =
                     new System.IO.StreamReader(selmcrmi.Config.DataFolder + 
                         "\\" + USER_IS_ADMIN_CONFIG_FILE);
                 
@@ -100,9 +99,8 @@ namespace EvtMgrs
                         {
                             if (ok)
                             {
-                                // Hashtable.Add throws on a duplicate event id. That lands in the
-                                // outer catch and stops reading every later line in the file.
-                                customEventProcessingList.Add(eventID, fieldPos);
+                                // A later line for the same event id replaces the earlier one.
+                                customEventProcessingList[eventID] = fieldPos;
                                 LANDETROLog.LogInfo("Added {0} entries for event id {1}", fieldPos.Count, eventID);
                             }
                         }
@@ -225,9 +223,9 @@ namespace EvtMgrs
 
                         if (_eventID == 673 || _eventID == 674)
                         {
-                            // Drops the last dotted label of the domain. For example,
-                            // "CORP.EXAMPLE" becomes "CORP", and "A.B.C" becomes "A.B".
-                            int last = domain.LastIndexOf('.');
+                            // Keeps the first dotted label of the domain, its short name. For
+                            // example, "CORP.EXAMPLE" becomes "CORP", and "A.B.C" becomes "A".
+                            int last = domain.IndexOf('.');
 
                             if (last > 0)
                             {

@@ -59,10 +59,11 @@ namespace EvtMgrs
             if (!Int32.TryParse(elements[0], out osMain) || !Int32.TryParse(elements[1], out osVersion))
             {
                 LANDETROLog.LogError("Cannot get anon flags for os {0}", _osVersion);
+                return res;
             }
 
             // Flags hold twice the two-digit version, e.g. "6.1" gives 2 * 61 = 122, keeping bit 0
-            // clear. If parsing failed the -1 defaults are used, e.g. -22 when both fail.
+            // clear.
             res = (2 * ((osMain * 10) + osVersion));
 
             return res;
@@ -114,7 +115,8 @@ namespace EvtMgrs
             try
             {
                 fcfg =  selmcrmi.Config.DataFolder + '\\' + ANONYMIZED_FIELDS_CONFIGURATION_FILE_NAME;
-                System.IO.StreamReader reader = new System.IO.StreamReader(fcfg);
+                // The reader is closed when the try block is left, also when a line throws.
+                using System.IO.StreamReader reader = new System.IO.StreamReader(fcfg);
                 string line = "";
 
                 // Reloading replaces all definitions; if the file cannot be opened the table stays
@@ -131,6 +133,11 @@ namespace EvtMgrs
                     // Each line is "os,eventID,pos,pos,..." with empty positions skipped; OS "ALL"
                     // is the name used for events that apply to every OS.
                     string[] eval = line.Split(new char[] { ',' });
+                    // A line with no event id, such as an empty one, is skipped.
+                    if (eval.Length < 2)
+                    {
+                        continue;
+                    }
                     if (!eventsPerOS.ContainsKey(eval[0]))
                     {
                         eventsPerOsLocal = Hashtable.Synchronized(new Hashtable());

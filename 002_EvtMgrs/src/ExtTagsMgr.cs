@@ -197,7 +197,7 @@ namespace EvtMgrs
                             osVersion,
                             eventId,
                             publisher,
-                            osVersion);
+                            evtVersion);
                     }
                     else
                     {
