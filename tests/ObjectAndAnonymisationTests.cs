@@ -68,6 +68,19 @@ namespace Tests
             Assert.Equal("DOM\\EVE", mgr.ProcessEvent(564, "OBJ3", Tags("", "", "301"), "5.0").clientUserName);
         }
 
+        [Fact]
+        public void EventsWithoutTheirTagsAreLoggedNotThrown()
+        {
+            string folder = TestData.NewFolder();
+            ObjectMgr mgr = new ObjectMgr();
+            Assert.Null(mgr.ProcessEvent(4656, "OBJ4", Tags("S-1-5-21-1"), "6.1"));
+            Assert.Null(mgr.ProcessEvent(4660, "OBJ4", Tags("S-1-5-21-1"), "6.1"));
+            mgr.ProcessEvent(560, "OBJ4", Tags("", "", "", @"C:\c.txt", "302", "", "", "46"), "6.1");
+            Assert.Equal("", mgr.ProcessEvent(564, "OBJ4", Tags("", "", "302"), "6.1").clientUserName);
+            Assert.Contains("Cannot parse  into an handle id", TestData.Log(folder));
+            Assert.Contains("error parsing obj id", TestData.Log(folder));
+        }
+
         // Job 12
         [Fact]
         public void AnonymisationFlagsAndFieldsPerOS()

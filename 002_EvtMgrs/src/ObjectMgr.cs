@@ -212,11 +212,14 @@ namespace EvtMgrs
             {
                 machineHash = System.Collections.Hashtable.Synchronized(new Hashtable());
 
-                // Two threads that both see no table can each create one; whichever assigns last
-                // wins and entries added to the other table are lost.
+                // Two threads that both see no table can each create one; the one that assigns
+                // second takes the first one's table instead, so no entries are lost.
                 lock (openObjects)
                 {
-                    openObjects[_machine] = machineHash;
+                    if (openObjects.ContainsKey(_machine))
+                        machineHash = (Hashtable)openObjects[_machine];
+                    else
+                        openObjects[_machine] = machineHash;
                 }
             }
             machineHash[_objectInfo.objectID] = _objectInfo;
@@ -248,7 +251,8 @@ namespace EvtMgrs
 
         private string GetTagFromExtTags(string _tags, uint _tagNumber)
         {
-            string extTag = null;
+            // A missing tag reads as an empty string, as every caller uses the value as text.
+            string extTag = "";
             try
             {
                 if (String.IsNullOrEmpty(_tags) || _tagNumber > 30)
