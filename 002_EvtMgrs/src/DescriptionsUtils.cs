@@ -62,7 +62,7 @@ namespace EvtMgrs
 
             try
             {
-                EventLogReader reader = new EventLogReader(query);
+                using EventLogReader reader = new EventLogReader(query);
                 EventRecord currentRecord = reader.ReadEvent();
 
                 while (currentRecord != null)
@@ -109,6 +109,10 @@ namespace EvtMgrs
                         found = false;
 
                     }
+                    finally
+                    {
+                        currentRecord.Dispose();
+                    }
                     currentRecord = reader.ReadEvent();
                 }
             }
@@ -118,6 +122,10 @@ namespace EvtMgrs
                 // the caller.
                 LANDETROLog.LogError("Could not query the remote computer! " + e.Message);
                 found = false;
+            }
+            finally
+            {
+                session.Dispose();
             }
 
             return found;
@@ -221,12 +229,13 @@ namespace EvtMgrs
                     }
                 }
                 // When no new property fits, an already used value is inserted again; this takes
-                // the first entry that fits the remaining length without checking the text.
+                // the first entry whose value is the text at this spot.
                 if (!foundPlaceholder)
                 {
                     foreach (KeyValuePair<int, string> item in placeholders)
                     {
-                        if (i + item.Value.Length <= description.Length)
+                        if (i + item.Value.Length <= description.Length &&
+                            (sbDescWithoutPlaceholders.ToString() + item.Value).Equals(description.Substring(0, i + item.Value.Length)))
                         {
                             descWithoutPlaceholders = descWithoutPlaceholders.Insert(i, item.Value.ToString());
                             sbDescWithoutPlaceholders.Append(item.Value.ToString());
@@ -236,6 +245,14 @@ namespace EvtMgrs
                             break;
                         }
                     }
+                }
+                // Text that no value explains is copied as it is, and kept in line in
+                // descWithoutPlaceholders.
+                if (!foundPlaceholder)
+                {
+                    descWithoutPlaceholders = descWithoutPlaceholders.Insert(i, description[i].ToString());
+                    sbAnnotatedDescription.Append(description[i]);
+                    sbDescWithoutPlaceholders.Append(description[i]);
                 }
             }
             annotatedDescription = sbAnnotatedDescription.ToString();
