@@ -11,7 +11,6 @@ namespace Tests
     {
         private static readonly DateTime now = DateTime.Now;
 
-        // Job 5
         [Fact]
         public void EventUsersAreCheckedAgainstTheMachineAdministrators()
         {
@@ -63,7 +62,6 @@ namespace Tests
             Assert.DoesNotContain("Reading event entries", TestData.Log(folder));
         }
 
-        // Job 9
         private static readonly string started = Tags("S-1-5-21-1", "jsmith", "CORP", "0x3e7", "0x1a4", @"C:\Windows\notepad.exe",
             "TokenElevationTypeFull (2)", "0x6e0");
 
@@ -126,7 +124,6 @@ namespace Tests
             Assert.Equal("", ProcessMgr.GetTagByIndex(Tags("x"), 1));
         }
 
-        // Job 11
         private class Connections : ConnectionsMgr
         {
             public bool Has(string remoteName) { return connections.ContainsKey(remoteName); }

@@ -65,7 +65,6 @@ namespace Tests
             return rows;
         }
 
-        // Job 10
         [Fact]
         public void EventsAreBufferedPerHourAndWrittenAsGroupedRows()
         {
@@ -193,7 +192,6 @@ namespace Tests
             Assert.Contains("NSM- Maintenance thread created", TestData.Log(folder));
         }
 
-        // Job 7
         [Fact]
         public void ScannerFindingsBecomeCriticalEventRows()
         {

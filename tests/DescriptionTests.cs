@@ -25,7 +25,6 @@ namespace Tests
             DLibAPI.GetMainDBase().GetTable("descriptions").Insert(rows);
         }
 
-        // Job 1
         [Fact]
         public void ManagersAreCreatedOnceAndADatabaseChangeReloadsTheDescriptionCache()
         {
@@ -47,7 +46,6 @@ namespace Tests
             Assert.Equal(Path.Combine(folder, "main.xml"), third.DatabaseID);
         }
 
-        // Job 2
         [Fact]
         public void DescriptionsAddedAndSynchronizedAreReadBackWithTheirIds()
         {
@@ -112,7 +110,6 @@ namespace Tests
             Assert.ThrowsAny<System.Exception>(() => new DescriptionsMgrEx());
         }
 
-        // Job 3
         [Fact]
         public void UpdateDescriptionCacheFetchesInChunksAndThenOnlyTheNewRows()
         {
@@ -153,7 +150,6 @@ namespace Tests
             Assert.Equal("S-1-5-18 ten jsmith 0x1a4 2 [] []\r\n", text);
         }
 
-        // Job 13
         [Fact]
         public void RemoveDomainNameLeavesTheBareUser()
         {

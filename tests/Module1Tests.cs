@@ -25,7 +25,6 @@ namespace Tests
             return p;
         }
 
-        // Job 14
         [Fact]
         public void ModuleLoadsThenUnloadRunsTheExitListsAndALaterLoadStartsOver()
         {
@@ -90,7 +89,6 @@ namespace Tests
             }
         }
 
-        // Job 15
         [Fact]
         public void ExitListGrowsWhenFullAndRunsLastRegisteredFirst()
         {
@@ -158,7 +156,6 @@ namespace Tests
             Assert.Equal(count, Module1.GlobalLockCount);
         }
 
-        // Job 16
         [Fact]
         public void StartupDatabaseRecordsTheEventsColumnTypes()
         {
@@ -178,7 +175,6 @@ namespace Tests
             Assert.Contains("ERROR: error starting up the database", TestData.Log(folder));
         }
 
-        // Job 17
         [Fact]
         public void InitSchemaColumnsWritesEachColumnIndexIntoItsSlot()
         {
@@ -230,7 +226,6 @@ namespace Tests
             }
         }
 
-        // Job 18
         [Fact]
         public void SetSysTagValueWritesEachTypeIntoTheEventsRow()
         {
@@ -265,7 +260,6 @@ namespace Tests
             Assert.False(row.HasValue("systag 08"));
         }
 
-        // Job 19
         [Fact]
         public void LoadMessagesManuallySavesThePendingDescriptions()
         {
@@ -279,7 +273,6 @@ namespace Tests
             Assert.Equal(id, found);
         }
 
-        // Job 20
         [Fact]
         public void ExtractorHelpersReadTheirBlocks()
         {

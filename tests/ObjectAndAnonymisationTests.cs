@@ -25,7 +25,6 @@ namespace Tests
             return Tags("S-1-5-21-1", "jsmith", "CORP", "0x3e7", "Security", "", handle);
         }
 
-        // Job 8
         [Fact]
         public void OpenThenDeleteReturnsTheObject()
         {
@@ -81,7 +80,6 @@ namespace Tests
             Assert.Contains("error parsing obj id", TestData.Log(folder));
         }
 
-        // Job 12
         [Fact]
         public void AnonymisationFlagsAndFieldsPerOS()
         {

@@ -15,7 +15,6 @@ namespace Tests
             "<antivirusApplications>1</antivirusApplications><computer>SRV01</computer>" +
             "<topTenVulnerabilities><string>CVE-1</string><string>CVE-2</string></topTenVulnerabilities></LANguardEvent>";
 
-        // Job 4
         [Fact]
         public void TagListSavedAndLoadedGivesTagNamesWithPublisherFallback()
         {
@@ -49,7 +48,6 @@ namespace Tests
             Assert.Equal("kept", Assert.Single(list.entries).tagName);
         }
 
-        // Job 6
         [Fact]
         public void ScannerEventGivesComputerCategoryTemplateAndTags()
         {
