@@ -397,8 +397,7 @@ namespace EvtMgrs
                     case 7041:
                         {
                             serviceName = _relExtTags[0];
-                            // 2 is SERVICE_FAILED_TO_START.
-                            status = 2;
+                            status = SERVICE_FAILED_TO_START;
                             LANDETROLog.LogInfo("Service {0} failed to start", serviceName);    
                         }
                         break;
@@ -410,8 +409,7 @@ namespace EvtMgrs
                         //Service was terminated
                         { 
                             serviceName = _relExtTags[0];
-                            // 4 is SERVICE_STOPPED_UNEXPECTEDLY.
-                            status = 4;
+                            status = SERVICE_STOPPED_UNEXPECTEDLY;
                             LANDETROLog.LogInfo("Service {0} failed to start", serviceName);    
                         }
                         break;
@@ -419,8 +417,7 @@ namespace EvtMgrs
                     case 7022:
                         {
                             serviceName = _relExtTags[0];
-                            // 5 is SERVICE_HUNG_ON_START.
-                            status = 5;
+                            status = SERVICE_HUNG_ON_START;
                         }
                         break;
 
@@ -429,12 +426,12 @@ namespace EvtMgrs
                             serviceName = _relExtTags[0];
                             string newState = _relExtTags[1];
                             LANDETROLog.LogInfo("Got service name {0}, state {1} from {2}", serviceName, newState, _relExtTags[0]);
-                            // A state text starting with "R" gives SERVICE_STARTED (1). Any other
-                            // text gives SERVICE_STOPPED (3).
+                            // A state text starting with "R" gives SERVICE_STARTED. Any other
+                            // text gives SERVICE_STOPPED.
                             if (newState.ToUpperInvariant().StartsWith("R"))
-                                status = 1;
+                                status = SERVICE_STARTED;
                             else
-                                status = 3;
+                                status = SERVICE_STOPPED;
                         }
                         break;
                     case 7021:
