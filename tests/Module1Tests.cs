@@ -31,7 +31,7 @@ namespace Tests
             TestData.NewFolder();
             Assert.True(Module1.ModuleInitialized);
             Assert.Equal(1, Module1.DefaultDomainInitialized);
-            Assert.Equal(b.Progress.State.Completed, Module1.PerAppDomainInitProgress);
+            Assert.Equal(CrtImplementationDetails.Progress.State.Completed, Module1.PerAppDomainInitProgress);
             Assert.False(Module1.IsInitializationPending());
             Assert.True(Module1.IsSafeToInitialize());
 
@@ -53,7 +53,7 @@ namespace Tests
             Assert.Equal(2, calls.Count);
 
             Module1.ResetExitCallbacksInvoked();
-            b.LanguageSupport support;
+            CrtImplementationDetails.LanguageSupport support;
             Module1.ConstructLanguageSupport(&support);
             Module1.Initialize(&support);
             Module1.DestroyLanguageSupport(&support);
@@ -65,7 +65,7 @@ namespace Tests
         [Fact]
         public void HandleKeepsTheMessageOfTheLoadStage()
         {
-            ep handle;
+            gcroot handle;
             Module1.AllocHandle(&handle);
             Module1.SetHandleTarget(&handle, "stage");
             Assert.Equal("stage", Module1.GetHandleTarget(&handle));

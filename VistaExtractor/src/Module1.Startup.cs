@@ -39,7 +39,7 @@ internal unsafe partial class Module1
 	/// </summary>
 	static Module1()
 	{
-		b.LanguageSupport languageSupport;
+		CrtImplementationDetails.LanguageSupport languageSupport;
 		ConstructLanguageSupport(&languageSupport);
 		try
 		{
@@ -113,27 +113,27 @@ internal unsafe partial class Module1
 	}
 
 	/// <summary>The load sequence of one domain.</summary>
-	internal static void acn(b.LanguageSupport* p)
+	internal static void acn(CrtImplementationDetails.LanguageSupport* p)
 	{
 		_initatexit_app_domain();
-		VtablesInitProgress = b.Progress.State.Completed;
+		VtablesInitProgress = CrtImplementationDetails.Progress.State.Completed;
 		if (abw() && !ur)
 		{
 			InitializeDefaultAppDomain(p);
 		}
 		RegisterUnloadHandler(p);
-		PerAppDomainInitProgress = b.Progress.State.Completed;
+		PerAppDomainInitProgress = CrtImplementationDetails.Progress.State.Completed;
 		ModuleInitialized = true;
 	}
 
 	/// <summary>The per-process stage, run once: the process exit list.</summary>
 	internal static void abz()
 	{
-		PerProcessInitProgress = b.Progress.State.Started;
+		PerProcessInitProgress = CrtImplementationDetails.Progress.State.Started;
 		_initatexit_m();
 		DefaultDomainInitialized = 1;
 		ur = true;
-		PerProcessInitProgress = b.Progress.State.Completed;
+		PerProcessInitProgress = CrtImplementationDetails.Progress.State.Completed;
 	}
 
 	/// <summary>Process teardown, when the last domain goes.</summary>

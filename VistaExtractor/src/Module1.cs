@@ -14,22 +14,22 @@ internal unsafe partial class Module1
 	internal static int ExitCallbacksInvoked;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State NativeInitProgress;
+	internal static CrtImplementationDetails.Progress.State NativeInitProgress;
 
 	[FixedAddressValueType]
 	internal static bool ModuleInitialized;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State VtablesInitProgress;
+	internal static CrtImplementationDetails.Progress.State VtablesInitProgress;
 
 	[FixedAddressValueType]
 	internal static int DefaultDomainInitialized;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State PerAppDomainInitProgress;
+	internal static CrtImplementationDetails.Progress.State PerAppDomainInitProgress;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State PerProcessInitProgress;
+	internal static CrtImplementationDetails.Progress.State PerProcessInitProgress;
 
 	[FixedAddressValueType]
 	internal static uint __exit_list_size_app_domain;
@@ -67,7 +67,7 @@ internal unsafe partial class Module1
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe int StringFind(ATL.aa* p0, ushort* p1, int p2);
+	internal static extern unsafe int StringFind(ATL.CStringT* p0, ushort* p1, int p2);
 
 	[DllImport("ADVAPI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -82,7 +82,7 @@ internal unsafe partial class Module1
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.aa* StringAssign(ATL.aa* p0, ushort* p1);
+	internal static extern unsafe ATL.CStringT* StringAssign(ATL.CStringT* p0, ushort* p1);
 
 	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -112,7 +112,7 @@ internal unsafe partial class Module1
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ushort* StringGetData(ATL.an* p0);
+	internal static extern unsafe ushort* StringGetData(ATL.CSimpleStringT* p0);
 
 	[DllImport("RPCRT4.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -122,7 +122,7 @@ internal unsafe partial class Module1
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void StringDestroy(ATL.aa* p0);
+	internal static extern unsafe void StringDestroy(ATL.CStringT* p0);
 
 	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -132,7 +132,7 @@ internal unsafe partial class Module1
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.aa* StringConstruct(ATL.aa* p0);
+	internal static extern unsafe ATL.CStringT* StringConstruct(ATL.CStringT* p0);
 
 	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -207,92 +207,92 @@ internal unsafe partial class Module1
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ushort StringGetAt(ATL.an* p0, int p1);
+	internal static extern unsafe ushort StringGetAt(ATL.CSimpleStringT* p0, int p1);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.aa* StringAppend(ATL.aa* p0, ATL.an* p1);
+	internal static extern unsafe ATL.CStringT* StringAppend(ATL.CStringT* p0, ATL.CSimpleStringT* p1);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.aa* StringAppend(ATL.aa* p0, ushort* p1);
+	internal static extern unsafe ATL.CStringT* StringAppend(ATL.CStringT* p0, ushort* p1);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.aa* StringAppend(ATL.aa* p0, sbyte p1);
+	internal static extern unsafe ATL.CStringT* StringAppend(ATL.CStringT* p0, sbyte p1);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe int StringReplace(ATL.aa* p0, ushort p1, ushort p2);
+	internal static extern unsafe int StringReplace(ATL.CStringT* p0, ushort p1, ushort p2);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe int StringReplace(ATL.aa* p0, ushort* p1, ushort* p2);
+	internal static extern unsafe int StringReplace(ATL.CStringT* p0, ushort* p1, ushort* p2);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe int StringFind(ATL.aa* p0, ushort p1, int p2);
+	internal static extern unsafe int StringFind(ATL.CStringT* p0, ushort p1, int p2);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.aa* StringMakeUpper(ATL.aa* p0);
+	internal static extern unsafe ATL.CStringT* StringMakeUpper(ATL.CStringT* p0);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.aa* StringMakeLower(ATL.aa* p0);
+	internal static extern unsafe ATL.CStringT* StringMakeLower(ATL.CStringT* p0);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.aa* StringTrimChars(ATL.aa* p0, ushort* p1);
+	internal static extern unsafe ATL.CStringT* StringTrimChars(ATL.CStringT* p0, ushort* p1);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.aa* StringMid(ATL.aa* p0, ATL.aa* p1, int p2, int p3);
+	internal static extern unsafe ATL.CStringT* StringMid(ATL.CStringT* p0, ATL.CStringT* p1, int p2, int p3);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.aa* StringLeft(ATL.aa* p0, ATL.aa* p1, int p2);
+	internal static extern unsafe ATL.CStringT* StringLeft(ATL.CStringT* p0, ATL.CStringT* p1, int p2);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.aa* StringRight(ATL.aa* p0, ATL.aa* p1, int p2);
+	internal static extern unsafe ATL.CStringT* StringRight(ATL.CStringT* p0, ATL.CStringT* p1, int p2);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ushort* StringGetBuffer(ATL.aa* p0);
+	internal static extern unsafe ushort* StringGetBuffer(ATL.CStringT* p0);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void StringConcatenate(ATL.an* p0, ushort* p1, int p2, ushort* p3, int p4);
+	internal static extern unsafe void StringConcatenate(ATL.CSimpleStringT* p0, ushort* p1, int p2, ushort* p3, int p4);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.aa* StringConstruct(ATL.aa* p0, ATL.IAtlStringMgr* p1);
+	internal static extern unsafe ATL.CStringT* StringConstruct(ATL.CStringT* p0, ATL.IAtlStringMgr* p1);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.IAtlStringMgr* StringGetManager(ATL.aa* p0);
+	internal static extern unsafe ATL.IAtlStringMgr* StringGetManager(ATL.CStringT* p0);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe int StringCompare(ATL.aa* p0, ushort* p1);
+	internal static extern unsafe int StringCompare(ATL.CStringT* p0, ushort* p1);
 
 	[DllImport("ADVAPI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -407,7 +407,7 @@ internal unsafe partial class Module1
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal static extern unsafe ATL.aa* StringAppend(ATL.aa* p0, ushort p1);
+	internal static extern unsafe ATL.CStringT* StringAppend(ATL.CStringT* p0, ushort p1);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -432,7 +432,7 @@ internal unsafe partial class Module1
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe __POSITION* StringListAddHead(CStringList* p0, ATL.aa* p1);
+	internal static extern unsafe __POSITION* StringListAddHead(CStringList* p0, ATL.CStringT* p1);
 
 	[DllImport("wevtapi.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -457,12 +457,12 @@ internal unsafe partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal static extern unsafe ATL.aa* StringAssign(ATL.aa* p0, sbyte* p1);
+	internal static extern unsafe ATL.CStringT* StringAssign(ATL.CStringT* p0, sbyte* p1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
-	internal static extern unsafe ATL.aa* StringConstruct(ATL.aa* p0, sbyte* p1);
+	internal static extern unsafe ATL.CStringT* StringConstruct(ATL.CStringT* p0, sbyte* p1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -627,7 +627,7 @@ internal unsafe partial class Module1
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe int StringMapLookup(CMapStringToString* p0, ushort* p1, ATL.aa* p2);
+	internal static extern unsafe int StringMapLookup(CMapStringToString* p0, ushort* p1, ATL.CStringT* p2);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
@@ -637,7 +637,7 @@ internal unsafe partial class Module1
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe __POSITION* StringListAddTail(CStringList* p0, ATL.aa* p1);
+	internal static extern unsafe __POSITION* StringListAddTail(CStringList* p0, ATL.CStringT* p1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -652,7 +652,7 @@ internal unsafe partial class Module1
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.aa* StringConstruct(ATL.aa* p0, ushort* p1);
+	internal static extern unsafe ATL.CStringT* StringConstruct(ATL.CStringT* p0, ushort* p1);
 
 	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -677,7 +677,7 @@ internal unsafe partial class Module1
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void StringPtrMapGetNextAssoc(CMapStringToPtr* p0, __POSITION** p1, ATL.aa* p2, void** p3);
+	internal static extern unsafe void StringPtrMapGetNextAssoc(CMapStringToPtr* p0, __POSITION** p1, ATL.CStringT* p2, void** p3);
 
 	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
@@ -707,7 +707,7 @@ internal unsafe partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
-	internal static extern unsafe ATL.aa* StringMapIndex(CMapStringToString* p0, ushort* p1);
+	internal static extern unsafe ATL.CStringT* StringMapIndex(CMapStringToString* p0, ushort* p1);
 
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
@@ -717,7 +717,7 @@ internal unsafe partial class Module1
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.aa* StringConstruct(ATL.aa* p0, ATL.aa* p1);
+	internal static extern unsafe ATL.CStringT* StringConstruct(ATL.CStringT* p0, ATL.CStringT* p1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
@@ -807,12 +807,12 @@ internal unsafe partial class Module1
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe int StringGetLength(ATL.an* p0);
+	internal static extern unsafe int StringGetLength(ATL.CSimpleStringT* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("mfc100u.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
-	internal static extern unsafe ATL.aa* StringAssign(ATL.aa* p0, ATL.aa* p1);
+	internal static extern unsafe ATL.CStringT* StringAssign(ATL.CStringT* p0, ATL.CStringT* p1);
 
 	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -1014,7 +1014,7 @@ internal unsafe partial class Module1
 		return new Win32Exception((int)p_dwErrNo).Message;
 	}
 
-	internal unsafe static void GetErrorMessageFromCode(uint _dwErrNo, ATL.aa* _strError)
+	internal unsafe static void GetErrorMessageFromCode(uint _dwErrNo, ATL.CStringT* _strError)
 	{
 		// The system message for the code is copied into the native string. The temporary
 		// unmanaged copy is freed right after, so _strError must not keep pointing into it.
@@ -1491,37 +1491,37 @@ internal unsafe partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool StringEquals(ATL.aa* str1, ATL.aa* str2)
+	internal unsafe static bool StringEquals(ATL.CStringT* str1, ATL.CStringT* str2)
 	{
 		// Equality is decided by the string compare of the library, so a result of 0 means equal.
-		return StringCompare(str1, StringGetData((ATL.an*)(void*)str2)) == 0;
+		return StringCompare(str1, StringGetData((ATL.CSimpleStringT*)(void*)str2)) == 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool StringEquals(ATL.aa* str1, ushort* psz2)
+	internal unsafe static bool StringEquals(ATL.CStringT* str1, ushort* psz2)
 	{
 		return StringCompare(str1, psz2) == 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool StringDiffers(ATL.aa* str1, ATL.aa* str2)
+	internal unsafe static bool StringDiffers(ATL.CStringT* str1, ATL.CStringT* str2)
 	{
-		return StringCompare(str1, StringGetData((ATL.an*)(void*)str2)) != 0;
+		return StringCompare(str1, StringGetData((ATL.CSimpleStringT*)(void*)str2)) != 0;
 	}
 
-	internal unsafe static IADs* GetADs(ATL.ed* p)
+	internal unsafe static IADs* GetADs(ATL.CComPtr<IADs>* p)
 	{
 		return *(IADs**)p;
 	}
 
-	internal unsafe static IADs** GetADsAddress(ATL.ed* p)
+	internal unsafe static IADs** GetADsAddress(ATL.CComPtr<IADs>* p)
 	{
 		return (IADs**)p;
 	}
 
-	internal unsafe static ATL.ef* GetInterface(ATL.ee* p)
+	internal unsafe static IUnknown* GetInterface(ATL.CComPtr<IUnknown>* p)
 	{
-		return *(ATL.ef**)p;
+		return *(IUnknown**)p;
 	}
 
 	/// <summary>
@@ -1618,11 +1618,11 @@ internal unsafe partial class Module1
 		return p;
 	}
 
-	internal unsafe static ATL.aa* GetStringListHead(CStringList* p)
+	internal unsafe static ATL.CStringT* GetStringListHead(CStringList* p)
 	{
 		// The head node pointer is read 4 bytes into the list, and the string sits 8 bytes into
 		// the node. The list must not be empty.
-		return (ATL.aa*)(*(byte**)(checked((nint)p + 4L)) + 8);
+		return (ATL.CStringT*)(*(byte**)(checked((nint)p + 4L)) + 8);
 	}
 
 	/// <summary>
@@ -1719,7 +1719,7 @@ internal unsafe partial class Module1
 		StringAssign(StringMapIndex(p, key), newValue);
 	}
 
-	internal unsafe static ATL.aa* GetNextString(CStringList* p, __POSITION** rPosition)
+	internal unsafe static ATL.CStringT* GetNextString(CStringList* p, __POSITION** rPosition)
 	{
 		CStringList.CNode* ptr = *(CStringList.CNode**)rPosition;
 		if (ptr == null)
@@ -1727,7 +1727,7 @@ internal unsafe partial class Module1
 			AfxThrowInvalidArgException();
 		}
 		*rPosition = *(__POSITION**)ptr;
-		return (ATL.aa*)((nint)ptr + 8);
+		return (ATL.CStringT*)((nint)ptr + 8);
 	}
 
 	internal unsafe static __POSITION* GetStringListHeadPosition(CStringList* p)
@@ -1804,7 +1804,7 @@ internal unsafe partial class Module1
 
 	internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
 	{
-		throw new b.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+		throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
 	}
 
 	[SecuritySafeCritical]
@@ -1852,40 +1852,40 @@ internal unsafe partial class Module1
 
 	internal static void ResetPerAppDomainInitProgress()
 	{
-		PerAppDomainInitProgress = default(b.Progress.State);
+		PerAppDomainInitProgress = default(CrtImplementationDetails.Progress.State);
 	}
 
 	internal static void ResetVtablesInitProgress()
 	{
-		VtablesInitProgress = default(b.Progress.State);
+		VtablesInitProgress = default(CrtImplementationDetails.Progress.State);
 	}
 
 	internal static void ResetPerProcessInitProgress()
 	{
-		PerProcessInitProgress = default(b.Progress.State);
+		PerProcessInitProgress = default(CrtImplementationDetails.Progress.State);
 	}
 
 	internal static void ResetNativeInitProgress()
 	{
-		NativeInitProgress = default(b.Progress.State);
+		NativeInitProgress = default(CrtImplementationDetails.Progress.State);
 	}
 
 	[SecurityCritical]
-	internal unsafe static void InitializeDefaultAppDomain(b.LanguageSupport* p)
+	internal unsafe static void InitializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* p)
 	{
 		// The target is set before the work so that a failure reports this stage.
-		SetHandleTarget((ep*)p, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		SetHandleTarget((gcroot*)p, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
 		abz();
 	}
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal unsafe static void RegisterUnloadHandler(b.LanguageSupport* p)
+	internal unsafe static void RegisterUnloadHandler(CrtImplementationDetails.LanguageSupport* p)
 	{
-		SetHandleTarget((ep*)p, "The C++ module failed to load during registration for the unload events.\n");
+		SetHandleTarget((gcroot*)p, "The C++ module failed to load during registration for the unload events.\n");
 		// Unload is hooked so that the exit callbacks of the domain run when it goes away.
 		EventHandler value = DomainUnload;
-		b.ModuleUninitializer._ModuleUninitializer.AddHandler(value);
+		CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(value);
 	}
 
 	[SecurityCritical]
@@ -1935,7 +1935,7 @@ internal unsafe partial class Module1
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal unsafe static void Cleanup(b.LanguageSupport* p, Exception innerException)
+	internal unsafe static void Cleanup(CrtImplementationDetails.LanguageSupport* p, Exception innerException)
 	{
 		try
 		{
@@ -1961,22 +1961,22 @@ internal unsafe partial class Module1
 	}
 
 	[SecurityCritical]
-	internal unsafe static b.LanguageSupport* ConstructLanguageSupport(b.LanguageSupport* p)
+	internal unsafe static CrtImplementationDetails.LanguageSupport* ConstructLanguageSupport(CrtImplementationDetails.LanguageSupport* p)
 	{
-		AllocHandle((ep*)p);
+		AllocHandle((gcroot*)p);
 		return p;
 	}
 
 	[SecurityCritical]
-	internal unsafe static void DestroyLanguageSupport(b.LanguageSupport* p)
+	internal unsafe static void DestroyLanguageSupport(CrtImplementationDetails.LanguageSupport* p)
 	{
-		FreeHandle((ep*)p);
+		FreeHandle((gcroot*)p);
 	}
 
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal unsafe static void Initialize(b.LanguageSupport* p)
+	internal unsafe static void Initialize(CrtImplementationDetails.LanguageSupport* p)
 	{
 		// The flag records whether the domain counter was raised, so cleanup lowers it only in
 		// that case and the count stays balanced on failure.
@@ -1984,7 +1984,7 @@ internal unsafe partial class Module1
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
-			SetHandleTarget((ep*)p, "The C++ module failed to load.\n");
+			SetHandleTarget((gcroot*)p, "The C++ module failed to load.\n");
 			// The increment sits in the finally block of a constrained region so that it and the
 			// flag are set together and cannot be split by an asynchronous abort.
 			RuntimeHelpers.PrepareConstrainedRegions();
@@ -2006,7 +2006,7 @@ internal unsafe partial class Module1
 			}
 			// The load error carries the text most recently placed in the handle, which names the
 			// stage that failed.
-			throw new b.ModuleLoadException(GetHandleTarget((ep*)p), ex);
+			throw new CrtImplementationDetails.ModuleLoadException(GetHandleTarget((gcroot*)p), ex);
 		}
 		catch
 		{
@@ -2014,13 +2014,13 @@ internal unsafe partial class Module1
 			{
 				Cleanup(p, null);
 			}
-			throw new b.ModuleLoadException(GetHandleTarget((ep*)p), (Exception)null);
+			throw new CrtImplementationDetails.ModuleLoadException(GetHandleTarget((gcroot*)p), (Exception)null);
 		}
 	}
 
 	[SecuritySafeCritical]
 	[DebuggerStepThrough]
-	internal unsafe static ep* AllocHandle(ep* p)
+	internal unsafe static gcroot* AllocHandle(gcroot* p)
 	{
 		// The handle starts with no target. SetHandleTarget later stores the message describing
 		// the current load stage in it.
@@ -2031,7 +2031,7 @@ internal unsafe partial class Module1
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal unsafe static void FreeHandle(ep* p)
+	internal unsafe static void FreeHandle(gcroot* p)
 	{
 		// The stored pointer must be a handle created by AllocHandle. After it is freed, the slot
 		// is cleared so a stale handle is not reused.
@@ -2043,7 +2043,7 @@ internal unsafe partial class Module1
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal unsafe static ep* SetHandleTarget(ep* p, string P_1)
+	internal unsafe static gcroot* SetHandleTarget(gcroot* p, string P_1)
 	{
 		IntPtr value = new IntPtr(*(void**)p);
 		GCHandle gCHandle = (GCHandle)value;
@@ -2052,7 +2052,7 @@ internal unsafe partial class Module1
 	}
 
 	[SecuritySafeCritical]
-	internal unsafe static string GetHandleTarget(ep* p)
+	internal unsafe static string GetHandleTarget(gcroot* p)
 	{
 		IntPtr value = new IntPtr(*(void**)p);
 		GCHandle gCHandle = (GCHandle)value;
@@ -2275,7 +2275,7 @@ internal unsafe partial class Module1
 	[DebuggerStepThrough]
 	internal static ModuleHandle GetThisModuleHandle()
 	{
-		return typeof(b.ThisModule).Module.ModuleHandle;
+		return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
 	}
 
 	[DebuggerStepThrough]

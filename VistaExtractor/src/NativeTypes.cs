@@ -55,7 +55,7 @@ internal struct CPtrList
 [StructLayout(LayoutKind.Sequential, Size = 4)] internal struct IMonitorDataManager { }
 
 /// <summary>The slot of a GC handle that holds the message of the current load stage.</summary>
-[StructLayout(LayoutKind.Sequential, Size = 8)] internal struct ep { }
+[StructLayout(LayoutKind.Sequential, Size = 8)] internal struct gcroot { }
 
 internal enum ResourceType { pltAdapterPerformance, pltAdapterBandwidth }
 internal enum __enative_startup_state { }
@@ -68,17 +68,15 @@ internal enum _EVT_LOGIN_CLASS { }
 
 namespace ATL
 {
-    [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct aa { }
-    [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct an { }
-    [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct ed { }
-    [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct ee { }
-    [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct ef { }
+    [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct CStringT { }
+    [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct CSimpleStringT { }
+    [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct CComPtr<T> where T : unmanaged { }
     [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct IAtlStringMgr { }
     [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct CComBSTR { }
 }
 
 // The C++/CLI runtime support that a mixed-mode module carries.
-namespace b
+namespace CrtImplementationDetails
 {
     internal static class Progress
     {
@@ -88,7 +86,7 @@ namespace b
     [StructLayout(LayoutKind.Sequential)]
     internal struct LanguageSupport
     {
-        internal ep handle;
+        internal gcroot handle;
     }
 
     internal class ModuleLoadException : Exception
