@@ -47,7 +47,7 @@ namespace Tests
             Module1.DomainUnload(null, EventArgs.Empty);
             Assert.Equal(new[] { "A", "B" }, calls);
             Assert.False(DatabaseGlobals.IsDatabaseInitialized);
-            Assert.False(Module1.ur);
+            Assert.False(Module1.PerProcessInitialized);
             Assert.True(Module1.IsInitializationPending());
             Module1.DomainUnload(null, EventArgs.Empty);
             Assert.Equal(2, calls.Count);
@@ -57,9 +57,9 @@ namespace Tests
             Module1.ConstructLanguageSupport(&support);
             Module1.Initialize(&support);
             Module1.DestroyLanguageSupport(&support);
-            Assert.True(Module1.ur);
-            Assert.Equal(32u, Module1.vb);
-            Assert.Equal(1, Module1.uu);
+            Assert.True(Module1.PerProcessInitialized);
+            Assert.Equal(32u, Module1.__exit_list_size_m);
+            Assert.Equal(1, Module1.LoadedDomainCount);
         }
 
         [Fact]

@@ -17,15 +17,15 @@ internal unsafe partial class Module1
 	internal static uint g_dwIndexShift;
 
 	// Done flags of the per-process stage, the native stage and the C runtime start.
-	internal static bool ur, ut, ux;
+	internal static bool PerProcessInitialized, NativeInitialized, CRuntimeStartedByModule;
 
 	// Number of domains in which the module is loaded.
-	internal static int uu;
+	internal static int LoadedDomainCount;
 
 	// The process exit list: its size in 4-byte units and its encoded begin and end.
-	internal static uint vb;
-	internal static void** vc;
-	internal static void** vd;
+	internal static uint __exit_list_size_m;
+	internal static void** __onexitbegin_m;
+	internal static void** __onexitend_m;
 
 	// uint.MaxValue: not running inside the native DLL entry point.
 	internal static uint __native_dllmain_reason = uint.MaxValue;
@@ -51,18 +51,18 @@ internal unsafe partial class Module1
 		}
 	}
 
-	internal static void adb(object value)
+	internal static void SetGlobalLockObject(object value)
 	{
 		GlobalLockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
 	}
 
-	internal static object adc()
+	internal static object GetGlobalLockObject()
 	{
 		ValueType handle = GetGlobalLockHandle();
 		return handle == null ? null : ((GCHandle)handle).Target;
 	}
 
-	internal static void ade()
+	internal static void FreeGlobalLockObject()
 	{
 		ValueType handle = GetGlobalLockHandle();
 		if (handle != null)
@@ -74,9 +74,9 @@ internal unsafe partial class Module1
 
 	internal static int _atexit_m(delegate*<void> func)
 	{
-		fixed (uint* size = &vb)
-		fixed (void*** end = &vd)
-		fixed (void*** begin = &vc)
+		fixed (uint* size = &__exit_list_size_m)
+		fixed (void*** end = &__onexitend_m)
+		fixed (void*** begin = &__onexitbegin_m)
 		{
 			return _atexit_helper(func, size, end, begin);
 		}
@@ -84,7 +84,7 @@ internal unsafe partial class Module1
 
 	internal static void _exit_callback()
 	{
-		RunExitList(ref vb, ref vc, ref vd);
+		RunExitList(ref __exit_list_size_m, ref __onexitbegin_m, ref __onexitend_m);
 	}
 
 	internal static void _app_exit_callback()
@@ -113,11 +113,11 @@ internal unsafe partial class Module1
 	}
 
 	/// <summary>The load sequence of one domain.</summary>
-	internal static void acn(CrtImplementationDetails.LanguageSupport* p)
+	internal static void RunLoadSequence(CrtImplementationDetails.LanguageSupport* p)
 	{
 		_initatexit_app_domain();
 		VtablesInitProgress = CrtImplementationDetails.Progress.State.Completed;
-		if (abw() && !ur)
+		if (IsPerProcessStageRequired() && !PerProcessInitialized)
 		{
 			InitializeDefaultAppDomain(p);
 		}
@@ -127,57 +127,57 @@ internal unsafe partial class Module1
 	}
 
 	/// <summary>The per-process stage, run once: the process exit list.</summary>
-	internal static void abz()
+	internal static void InitializePerProcess()
 	{
 		PerProcessInitProgress = CrtImplementationDetails.Progress.State.Started;
 		_initatexit_m();
 		DefaultDomainInitialized = 1;
-		ur = true;
+		PerProcessInitialized = true;
 		PerProcessInitProgress = CrtImplementationDetails.Progress.State.Completed;
 	}
 
 	/// <summary>Process teardown, when the last domain goes.</summary>
-	internal static void acq()
+	internal static void TearDownProcess()
 	{
 		ExitCallback(null);
 	}
 
 	/// <summary>The module keeps a process exit list, so it has a per-process stage.</summary>
-	internal static bool abw()
+	internal static bool IsPerProcessStageRequired()
 	{
 		return true;
 	}
 
 	/// <summary>No native initializer of the module runs in this build, so no native stage is required.</summary>
-	internal static bool abx()
+	internal static bool IsNativeStageRequired()
 	{
 		return false;
 	}
 
 	/// <summary>The exit handler of the module: it releases the database globals.</summary>
-	internal static void wq()
+	internal static void ReleaseDatabaseAtExit()
 	{
 		DatabaseGlobals.ReleaseDatabaseGlobals();
 	}
 
 	// Destructors: the extractor, the event entry and the machine data hold nothing that the code
 	// shows; the source data holds its three string lists.
-	internal static void xz(VistaExtractor* p)
+	internal static void DestroyVistaExtractor(VistaExtractor* p)
 	{
 	}
 
-	internal static void yh(_EVENT_ENTRY* p)
+	internal static void DestroyEventEntry(_EVENT_ENTRY* p)
 	{
 	}
 
-	internal static void wx(SourceData* p)
+	internal static void DestroySourceData(SourceData* p)
 	{
 		StringListDestroy(GetResourceList(p, ResourceType.pltAdapterPerformance));
 		StringListDestroy(GetResourceList(p, ResourceType.pltAdapterBandwidth));
 		StringListDestroy((CStringList*)((nint)p + 44L));
 	}
 
-	internal static void wu(MachineData* p)
+	internal static void DestroyMachineData(MachineData* p)
 	{
 	}
 }

@@ -912,7 +912,7 @@ internal unsafe partial class Module1
 
 	internal unsafe static void RegisterExitHandler()
 	{
-		_atexit_m((delegate*<void>)(&wq));
+		_atexit_m((delegate*<void>)(&ReleaseDatabaseAtExit));
 	}
 
 	internal unsafe static STimeStamp* InitTimeStamp(STimeStamp* p)
@@ -1047,7 +1047,7 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal unsafe static void* DeleteVistaExtractor(VistaExtractor* p, uint s)
 	{
-		xz(p);
+		DestroyVistaExtractor(p);
 		if ((s & 1u) != 0)
 		{
 			delete(p);
@@ -1364,7 +1364,7 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal unsafe static void* DeleteEventEntry(_EVENT_ENTRY* p, uint s)
 	{
-		yh(p);
+		DestroyEventEntry(p);
 		if ((s & 1u) != 0)
 		{
 			delete(p);
@@ -1377,7 +1377,7 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal unsafe static void* DeleteSourceData(SourceData* p, uint s)
 	{
-		wx(p);
+		DestroySourceData(p);
 		if ((s & 1u) != 0)
 		{
 			delete(p);
@@ -1390,7 +1390,7 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal unsafe static void* DeleteMachineData(MachineData* p, uint s)
 	{
-		wu(p);
+		DestroyMachineData(p);
 		if ((s & 1u) != 0)
 		{
 			delete(p);
@@ -1828,7 +1828,7 @@ internal unsafe partial class Module1
 	{
 		// Initialization is pending when a required stage has been entered but its done flag is
 		// still clear.
-		if ((abw() && !ur) || (abx() && !ut && __native_startup_state == default(__enative_startup_state)))
+		if ((IsPerProcessStageRequired() && !PerProcessInitialized) || (IsNativeStageRequired() && !NativeInitialized && __native_startup_state == default(__enative_startup_state)))
 		{
 			return true;
 		}
@@ -1875,7 +1875,7 @@ internal unsafe partial class Module1
 	{
 		// The target is set before the work so that a failure reports this stage.
 		SetHandleTarget((gcroot*)p, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		abz();
+		InitializePerProcess();
 	}
 
 	[SecurityCritical]
@@ -1900,14 +1900,14 @@ internal unsafe partial class Module1
 		_exit_callback();
 		// Clearing these flags lets a later load run initialization again. The C runtime shutdown
 		// happens only if this module started it.
-		ur = false;
-		if (ux)
+		PerProcessInitialized = false;
+		if (CRuntimeStartedByModule)
 		{
 			_cexit();
 			__native_startup_state = default(__enative_startup_state);
-			ux = false;
+			CRuntimeStartedByModule = false;
 		}
-		ut = false;
+		NativeInitialized = false;
 		return 0;
 	}
 
@@ -1923,11 +1923,11 @@ internal unsafe partial class Module1
 			// The per-process teardown runs only when the last initialized domain leaves. The
 			// count is taken before the domain callbacks run, so their order cannot change who
 			// performs it.
-			bool num = Interlocked.Decrement(ref uu) == 0;
+			bool num = Interlocked.Decrement(ref LoadedDomainCount) == 0;
 			_app_exit_callback();
 			if (num)
 			{
-				acq();
+				TearDownProcess();
 			}
 		}
 	}
@@ -1941,11 +1941,11 @@ internal unsafe partial class Module1
 		{
 			// Cleanup mirrors DomainUnload. It lowers the counter, runs the exit callbacks of the
 			// domain, and tears down process state if this was the last user.
-			bool num = Interlocked.Decrement(ref uu) == 0;
+			bool num = Interlocked.Decrement(ref LoadedDomainCount) == 0;
 			RunAppExitCallback();
 			if (num)
 			{
-				acq();
+				TearDownProcess();
 			}
 		}
 		catch (Exception nestedException)
@@ -1993,10 +1993,10 @@ internal unsafe partial class Module1
 			}
 			finally
 			{
-				Interlocked.Increment(ref uu);
+				Interlocked.Increment(ref LoadedDomainCount);
 				flag = true;
 			}
-			acn(p);
+			RunLoadSequence(p);
 		}
 		catch (Exception ex)
 		{
@@ -2043,11 +2043,11 @@ internal unsafe partial class Module1
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal unsafe static gcroot* SetHandleTarget(gcroot* p, string P_1)
+	internal unsafe static gcroot* SetHandleTarget(gcroot* p, string message)
 	{
 		IntPtr value = new IntPtr(*(void**)p);
 		GCHandle gCHandle = (GCHandle)value;
-		gCHandle.Target = P_1;
+		gCHandle.Target = message;
 		return p;
 	}
 
@@ -2077,7 +2077,7 @@ internal unsafe partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsGlobalLockInitialized()
 	{
-		return adc() != null;
+		return GetGlobalLockObject() != null;
 	}
 
 	[SecurityCritical]
@@ -2089,7 +2089,7 @@ internal unsafe partial class Module1
 		if (!IsGlobalLockInitialized())
 		{
 			GlobalLockHandle = null;
-			adb(new object());
+			SetGlobalLockObject(new object());
 			GlobalLockCount = 0;
 		}
 		GlobalLockCount++;
@@ -2105,7 +2105,7 @@ internal unsafe partial class Module1
 		// callers must check the result before assuming exclusion.
 		if (IsGlobalLockInitialized())
 		{
-			Monitor.Enter(adc());
+			Monitor.Enter(GetGlobalLockObject());
 			result = true;
 		}
 		return result;
@@ -2119,7 +2119,7 @@ internal unsafe partial class Module1
 		bool result = false;
 		if (IsGlobalLockInitialized())
 		{
-			Monitor.Exit(adc());
+			Monitor.Exit(GetGlobalLockObject());
 			result = true;
 		}
 		return result;
@@ -2143,7 +2143,7 @@ internal unsafe partial class Module1
 		GlobalLockCount--;
 		if (GlobalLockCount == 0)
 		{
-			ade();
+			FreeGlobalLockObject();
 		}
 	}
 
@@ -2248,9 +2248,9 @@ internal unsafe partial class Module1
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
 			// The begin and end pointers start out equal, which marks an empty list, and are kept
 			// encoded just like _atexit_helper expects.
-			vc = (void**)EncodePointer(intPtr.ToPointer());
-			vd = vc;
-			vb = 32u;
+			__onexitbegin_m = (void**)EncodePointer(intPtr.ToPointer());
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size_m = 32u;
 			result = 1;
 		}
 		return result;
