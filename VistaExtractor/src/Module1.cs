@@ -977,9 +977,9 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal unsafe static uint HashKey(CMapStringToPtr* p, ushort* key)
 	{
-		ushort num;
-		uint num2 = 0u;
-		if ((num = *key) != 0)
+		ushort ch;
+		uint hash = 0u;
+		if ((ch = *key) != 0)
 		{
 			checked
 			{
@@ -987,24 +987,24 @@ internal unsafe partial class Module1
 				{
 					// The multiply is unchecked on purpose, so long keys wrap around modulo 2^32
 					// instead of throwing inside the checked block.
-					num2 = unchecked((uint)(num2 * 33) + num);
+					hash = unchecked(hash * 33 + ch);
 					key = (ushort*)((nint)key + 2);
-					num = *key;
+					ch = *key;
 				}
-				while (num != 0);
+				while (ch != 0);
 			}
 		}
-		return num2;
+		return hash;
 	}
 
 	internal unsafe static void DestroyApp(CVstExtractorApp* p)
 	{
-		WinAppDestroy((CWinApp*)(void*)p);
+		WinAppDestroy((CWinApp*)p);
 	}
 
 	internal unsafe static int InitInstance(CVstExtractorApp* p)
 	{
-		WinAppInitInstance((CWinApp*)(void*)p);
+		WinAppInitInstance((CWinApp*)p);
 		return 1;
 	}
 
@@ -1068,51 +1068,51 @@ internal unsafe partial class Module1
 		{
 			sy = 0;
 			sx = 1;
-			int num = 2;
+			int first = 2;
 			// With an index shift of 1, one extra column is placed at position 2 and every later
 			// column moves up by one. For example sv becomes 3 instead of 2, and the last one, ss,
 			// becomes 19 instead of 18. Without the shift, sw is -1, meaning the column is absent.
 			if (g_dwIndexShift == 1)
 			{
 				sw = 2;
-				num = 3;
+				first = 3;
 			}
 			else
 			{
 				sw = -1;
 			}
-			int num4;
-			sv = num4 = num;
-			num4++;
-			su = num4;
-			num4++;
-			sr = num4;
-			num4++;
-			sp = num4;
-			num4++;
-			sq = num4;
-			num4++;
-			so = num4;
-			num4++;
-			sn = num4;
-			num4++;
-			sz = num4;
-			num4++;
-			sm = num4;
-			num4++;
-			sl = num4;
-			num4++;
-			sk = num4;
-			num4++;
-			sj = num4;
-			num4++;
-			si = num4;
-			num4++;
-			sh = num4;
-			num4++;
-			sg = num4;
-			num4++;
-			ss = num4;
+			int column;
+			sv = column = first;
+			column++;
+			su = column;
+			column++;
+			sr = column;
+			column++;
+			sp = column;
+			column++;
+			sq = column;
+			column++;
+			so = column;
+			column++;
+			sn = column;
+			column++;
+			sz = column;
+			column++;
+			sm = column;
+			column++;
+			sl = column;
+			column++;
+			sk = column;
+			column++;
+			sj = column;
+			column++;
+			si = column;
+			column++;
+			sh = column;
+			column++;
+			sg = column;
+			column++;
+			ss = column;
 		}
 		DLibCommon.Interfaces.IDBase mainDBase = DLibConnector.DLibAPI.GetMainDBase();
 		LANDETROLog.LogInfo("1");
@@ -1405,8 +1405,8 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal unsafe static int SetSysTagValue(VistaExtractor* p, DLibCommon.Row.DRow _row, int _fieldIndex, string _tagValue)
 	{
-		string _columnName = default(string);
-		string text = null;
+		string _columnName;
+		string digits = null;
 		int result = 0;
 		selmcrmi.DataStructure.FieldMappings.SanitizeFieldName(string.Format("systag {0}", _fieldIndex.ToString("00")));
 		// _fieldIndex must be a valid index into SysTagsList. The name found there is the key used
@@ -1425,9 +1425,9 @@ internal unsafe partial class Module1
 					break;
 				case TypeCode.Int32:
 				{
-					if (int.TryParse(_tagValue, out var result2))
+					if (int.TryParse(_tagValue, out var intValue))
 					{
-						_row.SetValue(_columnName, DLibCommon.ByteConverter.ToByteArray(result2));
+						_row.SetValue(_columnName, DLibCommon.ByteConverter.ToByteArray(intValue));
 					}
 					break;
 				}
@@ -1438,18 +1438,18 @@ internal unsafe partial class Module1
 					// with the current culture.
 					if (_tagValue.StartsWith("0x"))
 					{
-						text = _tagValue.Replace("0x", "");
-						long value = 0L;
-						if (long.TryParse(text, NumberStyles.HexNumber, NumberFormatInfo.InvariantInfo, out value))
+						digits = _tagValue.Replace("0x", "");
+						long hexValue = 0L;
+						if (long.TryParse(digits, NumberStyles.HexNumber, NumberFormatInfo.InvariantInfo, out hexValue))
 						{
-							_row.SetValue(_columnName, DLibCommon.ByteConverter.ToByteArray(value));
+							_row.SetValue(_columnName, DLibCommon.ByteConverter.ToByteArray(hexValue));
 						}
 						break;
 					}
-					long value2 = 0L;
-					if (long.TryParse(_tagValue, out value2))
+					long longValue = 0L;
+					if (long.TryParse(_tagValue, out longValue))
 					{
-						_row.SetValue(_columnName, DLibCommon.ByteConverter.ToByteArray(value2));
+						_row.SetValue(_columnName, DLibCommon.ByteConverter.ToByteArray(longValue));
 					}
 					break;
 				}
@@ -1457,8 +1457,8 @@ internal unsafe partial class Module1
 				{
 					// DateTime.Parse throws on text it cannot read. The exception is caught below
 					// and turned into a return value of 1 with an error log entry.
-					DateTime value3 = DateTime.Parse(_tagValue);
-					_row.SetValue(_columnName, DLibCommon.ByteConverter.ToByteArray(value3));
+					DateTime dateValue = DateTime.Parse(_tagValue);
+					_row.SetValue(_columnName, DLibCommon.ByteConverter.ToByteArray(dateValue));
 					break;
 				}
 				case TypeCode.String:
@@ -1494,7 +1494,7 @@ internal unsafe partial class Module1
 	internal unsafe static bool StringEquals(ATL.CStringT* str1, ATL.CStringT* str2)
 	{
 		// Equality is decided by the string compare of the library, so a result of 0 means equal.
-		return StringCompare(str1, StringGetData((ATL.CSimpleStringT*)(void*)str2)) == 0;
+		return StringCompare(str1, StringGetData((ATL.CSimpleStringT*)str2)) == 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -1506,7 +1506,7 @@ internal unsafe partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool StringDiffers(ATL.CStringT* str1, ATL.CStringT* str2)
 	{
-		return StringCompare(str1, StringGetData((ATL.CSimpleStringT*)(void*)str2)) != 0;
+		return StringCompare(str1, StringGetData((ATL.CSimpleStringT*)str2)) != 0;
 	}
 
 	internal unsafe static IADs* GetADs(ATL.CComPtr<IADs>* p)
@@ -1632,26 +1632,26 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal static double IntegerPower(double _X, int _Y)
 	{
-		uint num;
+		uint exponent;
 		if (_Y >= 0)
 		{
-			num = (uint)_Y;
+			exponent = (uint)_Y;
 		}
 		else
 		{
-			num = (uint)(-_Y);
+			exponent = (uint)(-_Y);
 		}
-		double num2 = 1.0;
+		double power = 1.0;
 		while (true)
 		{
-			if ((num & 1u) != 0)
+			if ((exponent & 1u) != 0)
 			{
-				num2 *= _X;
+				power *= _X;
 			}
 			// The loop stops before the final squaring, so _X is never squared more often than
 			// needed, which limits overflow to infinity.
-			num >>= 1;
-			if (num == 0)
+			exponent >>= 1;
+			if (exponent == 0)
 			{
 				break;
 			}
@@ -1660,11 +1660,11 @@ internal unsafe partial class Module1
 		double result;
 		if (_Y < 0)
 		{
-			result = 1.0 / num2;
+			result = 1.0 / power;
 		}
 		else
 		{
-			result = num2;
+			result = power;
 		}
 		return result;
 	}
@@ -1884,8 +1884,7 @@ internal unsafe partial class Module1
 	{
 		SetHandleTarget((gcroot*)p, "The C++ module failed to load during registration for the unload events.\n");
 		// Unload is hooked so that the exit callbacks of the domain run when it goes away.
-		EventHandler value = DomainUnload;
-		CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(value);
+		CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(DomainUnload);
 	}
 
 	[SecurityCritical]
@@ -1923,9 +1922,9 @@ internal unsafe partial class Module1
 			// The per-process teardown runs only when the last initialized domain leaves. The
 			// count is taken before the domain callbacks run, so their order cannot change who
 			// performs it.
-			bool num = Interlocked.Decrement(ref LoadedDomainCount) == 0;
+			bool lastDomain = Interlocked.Decrement(ref LoadedDomainCount) == 0;
 			_app_exit_callback();
-			if (num)
+			if (lastDomain)
 			{
 				TearDownProcess();
 			}
@@ -1941,9 +1940,9 @@ internal unsafe partial class Module1
 		{
 			// Cleanup mirrors DomainUnload. It lowers the counter, runs the exit callbacks of the
 			// domain, and tears down process state if this was the last user.
-			bool num = Interlocked.Decrement(ref LoadedDomainCount) == 0;
+			bool lastDomain = Interlocked.Decrement(ref LoadedDomainCount) == 0;
 			RunAppExitCallback();
-			if (num)
+			if (lastDomain)
 			{
 				TearDownProcess();
 			}
@@ -1980,7 +1979,7 @@ internal unsafe partial class Module1
 	{
 		// The flag records whether the domain counter was raised, so cleanup lowers it only in
 		// that case and the count stays balanced on failure.
-		bool flag = false;
+		bool domainCounted = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
@@ -1994,13 +1993,13 @@ internal unsafe partial class Module1
 			finally
 			{
 				Interlocked.Increment(ref LoadedDomainCount);
-				flag = true;
+				domainCounted = true;
 			}
 			RunLoadSequence(p);
 		}
 		catch (Exception ex)
 		{
-			if (flag)
+			if (domainCounted)
 			{
 				Cleanup(p, ex);
 			}
@@ -2010,11 +2009,11 @@ internal unsafe partial class Module1
 		}
 		catch
 		{
-			if (flag)
+			if (domainCounted)
 			{
 				Cleanup(p, null);
 			}
-			throw new CrtImplementationDetails.ModuleLoadException(GetHandleTarget((gcroot*)p), (Exception)null);
+			throw new CrtImplementationDetails.ModuleLoadException(GetHandleTarget((gcroot*)p), null);
 		}
 	}
 
@@ -2036,8 +2035,8 @@ internal unsafe partial class Module1
 		// The stored pointer must be a handle created by AllocHandle. After it is freed, the slot
 		// is cleared so a stale handle is not reused.
 		IntPtr value = new IntPtr(*(void**)p);
-		GCHandle gCHandle = (GCHandle)value;
-		gCHandle.Free();
+		GCHandle handle = (GCHandle)value;
+		handle.Free();
 		*(void**)p = null;
 	}
 
@@ -2046,8 +2045,8 @@ internal unsafe partial class Module1
 	internal unsafe static gcroot* SetHandleTarget(gcroot* p, string message)
 	{
 		IntPtr value = new IntPtr(*(void**)p);
-		GCHandle gCHandle = (GCHandle)value;
-		gCHandle.Target = message;
+		GCHandle handle = (GCHandle)value;
+		handle.Target = message;
 		return p;
 	}
 
@@ -2055,8 +2054,8 @@ internal unsafe partial class Module1
 	internal unsafe static string GetHandleTarget(gcroot* p)
 	{
 		IntPtr value = new IntPtr(*(void**)p);
-		GCHandle gCHandle = (GCHandle)value;
-		return (string)gCHandle.Target;
+		GCHandle handle = (GCHandle)value;
+		return (string)handle.Target;
 	}
 
 	[SecurityCritical]
@@ -2067,7 +2066,7 @@ internal unsafe partial class Module1
 		if (ptr != null)
 		{
 			IntPtr value = new IntPtr(ptr);
-			return (ValueType)GCHandle.FromIntPtr(value);
+			return GCHandle.FromIntPtr(value);
 		}
 		return null;
 	}
@@ -2150,7 +2149,6 @@ internal unsafe partial class Module1
 	[SecurityCritical]
 	internal unsafe static int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, void*** __ponexitend_e, void*** __ponexitbegin_e)
 	{
-		bool flag = true;
 		delegate*<void> registered = null;
 		// A null callback is rejected with -1 without taking the lock.
 		if (func == null)
@@ -2158,7 +2156,7 @@ internal unsafe partial class Module1
 			return -1;
 		}
 		// If the global lock was never created, nothing is registered and the function returns -1.
-		if (LockGlobal() == flag)
+		if (LockGlobal())
 		{
 			try
 			{
@@ -2167,53 +2165,53 @@ internal unsafe partial class Module1
 					// Both ends of the exit list are stored encoded, so they must be decoded
 					// before any pointer arithmetic and encoded again once the new entry is in
 					// place.
-					void** ptr = (void**)DecodePointer(*__ponexitbegin_e);
-					void** ptr2 = (void**)DecodePointer(*__ponexitend_e);
+					void** begin = (void**)DecodePointer(*__ponexitbegin_e);
+					void** end = (void**)DecodePointer(*__ponexitend_e);
 					// The distance in bytes between the two ends, which is the number of used
 					// slots times four, since every slot holds one 4-byte function pointer.
-					int num2 = (int)((nint)ptr2 - (nint)ptr);
+					int usedBytes = (int)((nint)end - (nint)begin);
 					// The list grows only when it is full. With a size of 32 and 31 slots used,
 					// the test is 31 < 31 and fails, so nothing is reallocated. Once all 32 are
 					// used, it becomes 31 < 32 and the list grows.
-					if (*__pexit_list_size - 1 < (uint)num2 >> 2)
+					if (*__pexit_list_size - 1 < (uint)usedBytes >> 2)
 					{
 						try
 						{
 							// Growth in bytes is the current byte size capped at 2048. A list of
 							// 32 slots (128 bytes) grows to 256 bytes and becomes 64 slots. Past
 							// 512 slots it grows by 512 slots each time.
-							uint num3 = *__pexit_list_size * 4;
-							uint num4 = ((num3 < 2048) ? num3 : 2048u);
-							IntPtr intPtr = Marshal.ReAllocHGlobal(new IntPtr(ptr), new IntPtr((int)(num3 + num4)));
+							uint byteSize = *__pexit_list_size * 4;
+							uint growthBytes = ((byteSize < 2048) ? byteSize : 2048u);
+							IntPtr block = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(byteSize + growthBytes)));
 							// The end pointer is rebuilt from the old used byte count because the
 							// reallocated block may sit at a new address.
-							ptr2 = (void**)((nint)intPtr.ToPointer() + num2);
-							ptr = (void**)intPtr.ToPointer();
-							uint num7 = *__pexit_list_size;
+							end = (void**)((nint)block.ToPointer() + usedBytes);
+							begin = (void**)block.ToPointer();
+							uint size = *__pexit_list_size;
 							// The slot count grows by the same amount as the bytes, capped at 512
 							// slots, so the size stays equal to the byte size divided by four.
-							uint num8 = ((512 < num7) ? 512u : num7);
-							*__pexit_list_size = num7 + num8;
+							uint growth = ((512 < size) ? 512u : size);
+							*__pexit_list_size = size + growth;
 						}
 						catch (OutOfMemoryException)
 						{
 							// If the larger reallocation runs out of memory, a much smaller growth
 							// is tried. A second failure is caught by the outer handler and the
 							// function is not registered.
-							IntPtr intPtr4 = Marshal.ReAllocHGlobal(new IntPtr(ptr), new IntPtr((int)(*__pexit_list_size * 4 + 8)));
+							IntPtr block = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(*__pexit_list_size * 4 + 8)));
 							// The end pointer keeps its offset from the start of the block while
 							// the block moves.
-							ptr2 = (void**)((nint)intPtr4.ToPointer() - (nint)ptr + (nint)ptr2);
-							ptr = (void**)intPtr4.ToPointer();
+							end = (void**)((nint)block.ToPointer() - (nint)begin + (nint)end);
+							begin = (void**)block.ToPointer();
 							// The size grows by the same 8 bytes, still counted in 4-byte units.
 							*__pexit_list_size = *__pexit_list_size + 2;
 						}
 					}
-					*ptr2 = (void*)func;
-					ptr2++;
+					*end = func;
+					end++;
 					registered = func;
-					*__ponexitbegin_e = (void**)EncodePointer(ptr);
-					*__ponexitend_e = (void**)EncodePointer(ptr2);
+					*__ponexitbegin_e = (void**)EncodePointer(begin);
+					*__ponexitend_e = (void**)EncodePointer(end);
 				}
 				catch (OutOfMemoryException)
 				{
@@ -2239,9 +2237,8 @@ internal unsafe partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_m()
 	{
-		bool flag = true;
 		int result = 0;
-		if (EnsureGlobalLock() == flag)
+		if (EnsureGlobalLock())
 		{
 			// 128 bytes give room for 32 pointer slots of 4 bytes each, which matches the size
 			// stored below.
@@ -2260,8 +2257,7 @@ internal unsafe partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_app_domain()
 	{
-		bool result = true;
-		if (EnsureGlobalLock() == result)
+		if (EnsureGlobalLock())
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
 			__onexitbegin_app_domain = (void**)EncodePointer(intPtr.ToPointer());
